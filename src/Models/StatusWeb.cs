@@ -1,0 +1,11 @@
+using System;
+
+namespace OFF.Models;
+
+/// <summary>
+/// SincronizadoHoje is supplied separately, not derived here from UltimaSincronizacao.
+/// </summary>
+public sealed record StatusWeb(
+    bool Ativo,
+    DateTime? UltimaSincronizacao,
+    bool SincronizadoHoje);
