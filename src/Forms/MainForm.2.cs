@@ -467,8 +467,8 @@ public partial class MainForm
             // The type filter runs after both lists are merged, so index 1 keeps only normal
             // orders and index 2 only auxiliary ones; index 0 keeps all of them.
             _pedidos = _pedidos.Concat(resumosAuxiliares).ToList();
-            if (_cboTipoPedido.SelectedIndex == 1) _pedidos = _pedidos.Where(a => !a.Auxiliar).ToList();
-            if (_cboTipoPedido.SelectedIndex == 2) _pedidos = _pedidos.Where(a => a.Auxiliar).ToList();
+            if (_cboTipoPedido.SelectedIndex == 1) _pedidos = _pedidos.Where(a => a.Auxiliar is null).ToList();
+            if (_cboTipoPedido.SelectedIndex == 2) _pedidos = _pedidos.Where(a => a.Auxiliar is not null).ToList();
             // Sorting has to run after the merge and the type filter, or auxiliary rows would sit
             // unsorted after the normal ones.
             AplicarOrdenacaoPedidos();

@@ -8,7 +8,7 @@ namespace OFF.Forms;
 
 public partial class MainForm
 {
-    private bool ConfirmarBaseAntesDoPedido(long? pedidoIdLocal)
+    private bool ConfirmarBaseAntesDoPedido(long? pedidoIdLocal = null)
     {
         // When the local data is current the caller proceeds without showing any dialog.
         if (!_baseDesatualizada) return true;

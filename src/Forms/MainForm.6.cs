@@ -283,7 +283,8 @@ public partial class MainForm
         Cadastros = 0,
         Pedidos = 1,
         Relatorios = 2,
-        Sistema = 3
+        Sistema = 3,
+        Inicio = 4
     }
 
     private enum StatusVisual

@@ -1,4 +1,3 @@
-using GARRIREN_CONECTA_SHARED.Classes;
 using OFF.Models;
 using OFF.Repositories;
 using OFF.Services;
@@ -327,8 +326,8 @@ public partial class PedidoForm : BaseForm
         cboTabela.ValueMember = nameof(TabelaPedidoOpcao.Codigo);
         cboTabela.DataSource = new List<TabelaPedidoOpcao>
         {
-            new("01", 0M), new("02", 5M), new("03", 10M),
-            new("04", 15M), new("05", 20M)
+            new("01", 0), new("02", 5), new("03", 10),
+            new("04", 15), new("05", 20)
         };
 
         cboFormaPagamento.DisplayMember = nameof(OpcaoPedido.Descricao);
@@ -344,7 +343,7 @@ public partial class PedidoForm : BaseForm
         cboDesconto.ValueMember = nameof(DescontoPedidoOpcao.Percentual);
         cboDesconto.DataSource = new List<DescontoPedidoOpcao>
         {
-            new(0M), new(5M), new(10M)
+            new(0), new(5), new(10)
         };
     }
 

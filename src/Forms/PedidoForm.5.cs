@@ -1,4 +1,3 @@
-using OFF.Forms.SelecaoClientes;
 using OFF.Models;
 using OFF.Services;
 

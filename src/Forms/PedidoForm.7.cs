@@ -1,4 +1,3 @@
-using OFF.Database;
 using OFF.Models;
 using OFF.Services;
 
@@ -26,7 +25,7 @@ public partial class PedidoForm : BaseForm
             _pedido.CodigoRepresentante,
             StringComparison.OrdinalIgnoreCase);
 
-    private async Task CarregarItensNoGridAsync(
+    private async Task CarregarItensAsync(
         long? selecionarItemId = null,
         string? referencia = null)
     {

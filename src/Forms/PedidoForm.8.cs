@@ -1,4 +1,3 @@
-using OFF.Data.Repositories;
 using OFF.Models;
 using OFF.Services;
 using System;
@@ -82,7 +81,7 @@ public partial class PedidoForm : BaseForm
         ExpandirCabecalho();
     }
 
-    private async Task<PedidoItem?> PrepararItemAbertoAsync(PedidoItem item)
+    private async Task<PedidoItem> MesclarVariacoesAtuaisAsync(PedidoItem item)
     {
         PedidoItem atual;
         try
@@ -92,7 +91,7 @@ public partial class PedidoForm : BaseForm
             atual = await _pedidoItemMontagemService.MontarAsync(_pedido.IdLocal, item.Item);
         }
         catch (InvalidOperationException exception)
-            when (exception.Message == $"O item {item.Item} não possui variações disponívies para venda.")
+            when (exception.Message == $"O item {item.Item} não possui variações disponíveis para venda.")
         {
             return item;
         }

@@ -182,7 +182,7 @@ public partial class PedidoForm : BaseForm
         {
             // Closing is held only for a saved draft with at least one line of positive quantity;
             // anything else closes at once without the promotions reminder.
-            if (_fechamentoConfirmado || PedidoFinalizado || _pedido.Status != StatusPedido.EmRascunho ||
+            if (_fechamentoConfirmado || PedidoFinalizado || _pedido.Status != StatusPedido.Rascunho ||
                 _pedido.IdLocal <= 0 || !_itens.Any(i => i.QuantidadeTotal > 0)) return;
             // FormClosing cannot await, so the close is cancelled first and re-issued after the
             // check; a closing handler that returns before the await would let the form close
@@ -316,7 +316,7 @@ public partial class PedidoForm : BaseForm
             {
                 // A new linked auxiliary order can only be created while this order is still a
                 // draft; an existing one can still be opened later.
-                if (_pedido.Status != StatusPedido.EmRascunho)
+                if (_pedido.Status != StatusPedido.Rascunho)
                     throw new InvalidOperationException("Crie o auxiliar vinculado enquanto o pedido normal estiver em rascunho.");
                 pa = new OFF.Models.PedidoPa { Usuario = sessao.Usuario };
             }
@@ -345,7 +345,7 @@ public partial class PedidoForm : BaseForm
         if (_contextoAcesso?.OcultarOportunidadesEAuxiliares == true)
             return true;
 
-        if (_pedido.Status != StatusPedido.EmRascunho || !_pedido.PedidoUid.HasValue ||
+        if (_pedido.Status != StatusPedido.Rascunho || !_pedido.PedidoUid.HasValue ||
             _pedidoItemMontagemService == null || !_itens.Any(i => i.QuantidadeTotal > 0))
             return true;
         var pasta = Path.Combine(OFF.Configuration.CaminhosApp.PastaDados, "Oportunidades");
@@ -413,7 +413,7 @@ public partial class PedidoForm : BaseForm
             MessageBox.Show(this, "Salve o cabeçalho antes de abrir as oportunidades.");
             return;
         }
-        if (_pedido.Status != StatusPedido.EmRascunho)
+        if (_pedido.Status != StatusPedido.Rascunho)
         {
             MessageBox.Show(this, "Somente pedidos em rascunho permitem incluir oportunidades.");
             return;

@@ -34,17 +34,17 @@ public sealed class AvisoLocalRepository
         IReadOnlyCollection<Aviso> avisos,
         CancellationToken cancellationToken = default)
     {
-        await using var connection =
+        using var connection =
             _connectionFactory.CriarConexao();
 
         await connection.OpenAsync(
             cancellationToken);
 
-        await using var transaction =
+        using var transaction =
             await connection.BeginTransactionAsync(
                 cancellationToken);
 
-        await using var command =
+        using var command =
             connection.CreateCommand();
 
         // SQLite demands that every command on a connection with an open transaction is enlisted
@@ -154,13 +154,13 @@ public sealed class AvisoLocalRepository
             string usuario,
             CancellationToken cancellationToken = default)
     {
-        await using var connection =
+        using var connection =
             _connectionFactory.CriarConexao();
 
         await connection.OpenAsync(
             cancellationToken);
 
-        await using var command =
+        using var command =
             connection.CreateCommand();
 
         command.CommandText =
@@ -201,7 +201,7 @@ public sealed class AvisoLocalRepository
         var avisos =
             new List<Aviso>();
 
-        await using var reader =
+        using var reader =
             await command.ExecuteReaderAsync(
                 cancellationToken);
 
@@ -248,13 +248,13 @@ public sealed class AvisoLocalRepository
         string usuario,
         CancellationToken cancellationToken = default)
     {
-        await using var connection =
+        using var connection =
             _connectionFactory.CriarConexao();
 
         await connection.OpenAsync(
             cancellationToken);
 
-        await using var command =
+        using var command =
             connection.CreateCommand();
 
         command.CommandText =
@@ -296,13 +296,13 @@ public sealed class AvisoLocalRepository
         string usuario,
         CancellationToken cancellationToken = default)
     {
-        await using var connection =
+        using var connection =
             _connectionFactory.CriarConexao();
 
         await connection.OpenAsync(
             cancellationToken);
 
-        await using var command =
+        using var command =
             connection.CreateCommand();
 
         command.CommandText =

@@ -18,9 +18,9 @@ public sealed class GestaoLocalRepository
         if (sessao.SomenteClientesLocal) throw new UnauthorizedAccessException();
         // Only dates are compared, so a range within a single day is accepted.
         if (filtro.Ate.Date < filtro.De.Date) throw new ArgumentException("Confira o período informado.");
-        await using var db = _factory.CriarConexao();
+        using var db = _factory.CriarConexao();
         await db.OpenAsync();
-        await using var cmd = db.CreateCommand();
+        using var cmd = db.CreateCommand();
         cmd.CommandText = @"SELECT COALESCE(NULLIF(NumPed_Web,''),Numero_Local,CAST(Id_Local AS TEXT)) AS Pedido,
        Codigo_Cliente AS Cliente, Razao_Social_Cliente AS 'Razão social',
        Cidade_Cliente AS Cidade, Estado_Cliente AS UF, Codigo_Representante AS Rep,
@@ -51,7 +51,7 @@ public sealed class GestaoLocalRepository
         // 2024-03-10 the limit is 2024-03-05, and waiting orders transmitted on or before it
         // match.
         cmd.Parameters.AddWithValue("$limite", DateTime.Today.AddDays(-Math.Clamp(diasAguardando??0,0,3650)).ToString("yyyy-MM-dd"));
-        await using var reader = await cmd.ExecuteReaderAsync();
+        using var reader = await cmd.ExecuteReaderAsync();
         var dados = new DataTable();
         // Column 9 is "Valor com IPI" in the SELECT order, so reordering the query's columns must
         // move this index too.
@@ -69,9 +69,9 @@ public sealed class GestaoLocalRepository
     public async Task<DataTable> ClientesAsync(SessaoUsuario sessao, int dias, string cidade, string uf)
     {
         if (sessao.SomenteClientesLocal) throw new UnauthorizedAccessException();
-        await using var db = _factory.CriarConexao();
+        using var db = _factory.CriarConexao();
         await db.OpenAsync();
-        await using var cmd = db.CreateCommand();
+        using var cmd = db.CreateCommand();
         cmd.CommandText = @"SELECT C.CodCli_Web,C.Razao_Social,COALESCE(M.Descricao,C.Municipio,''),C.Estado,C.Repres,
        C.Data_Ultimo_Pedido,C.Data_Ultimo_NFe,
        (SELECT MAX(P.Data_Transmissao_Local) FROM Pedidos P
@@ -87,7 +87,7 @@ public sealed class GestaoLocalRepository
         // Columns are all text, so dates stay formatted as dd/MM/yyyy and day counts as numbers in
         // text.
         foreach (var n in new[] { "Cliente","Razão social","Cidade","UF","Rep","Último pedido","Dias sem comprar","Última nota","Dias sem faturamento","Situação" }) dt.Columns.Add(n);
-        await using var r = await cmd.ExecuteReaderAsync();
+        using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
         {
             string T(int n) => r.IsDBNull(n) ? "" : Convert.ToString(r.GetValue(n)) ?? "";

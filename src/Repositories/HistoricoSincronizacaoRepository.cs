@@ -32,9 +32,9 @@ public sealed class HistoricoSincronizacaoRepository
         DateTime inicioLocal,
         CancellationToken cancellationToken = default)
     {
-        await using var connection = _connectionFactory.CriarConexao();
+        using var connection = _connectionFactory.CriarConexao();
         await connection.OpenAsync(cancellationToken);
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
         // The row starts as EM_ANDAMENTO with only operation and start time; the other columns
         // stay NULL until the run is closed.
         command.CommandText = @"INSERT INTO Historico_Sincronizacao (
@@ -65,9 +65,9 @@ RETURNING Id;";
         DateTime corteWeb,
         CancellationToken cancellationToken = default)
     {
-        await using var connection = _connectionFactory.CriarConexao();
+        using var connection = _connectionFactory.CriarConexao();
         await connection.OpenAsync(cancellationToken);
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
         // The EM_ANDAMENTO guard makes this a no-op on a row already closed, so a late call cannot
         // alter a finished record.
         command.CommandText = @"UPDATE Historico_Sincronizacao
@@ -88,9 +88,9 @@ RETURNING Id;";
         ContadoresSincronizacao contadores,
         CancellationToken cancellationToken = default)
     {
-        await using var connection = _connectionFactory.CriarConexao();
+        using var connection = _connectionFactory.CriarConexao();
         await connection.OpenAsync(cancellationToken);
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
         // Mensagem is cleared to NULL so a successful row never carries an error text; the
         // EM_ANDAMENTO guard means a second close on the same Id changes nothing.
         command.CommandText = @"UPDATE Historico_Sincronizacao
@@ -131,9 +131,9 @@ RETURNING Id;";
         string mensagem,
         CancellationToken cancellationToken = default)
     {
-        await using var connection = _connectionFactory.CriarConexao();
+        using var connection = _connectionFactory.CriarConexao();
         await connection.OpenAsync(cancellationToken);
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
         // Counters are left untouched on error, so they stay NULL for failed runs.
         command.CommandText = @"UPDATE Historico_Sincronizacao
    SET Fim_Local = $fimLocal,
@@ -154,9 +154,9 @@ RETURNING Id;";
     public async Task<UltimaAtualizacao?> ObterUltimaAtualizacaoAsync(
         CancellationToken cancellationToken = default)
     {
-        await using var connection = _connectionFactory.CriarConexao();
+        using var connection = _connectionFactory.CriarConexao();
         await connection.OpenAsync(cancellationToken);
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
         // Requires every column read below to be non-null, so GetString and GetInt64 never see
         // NULL; the highest Id is taken as the latest run, not the latest date.
         command.CommandText = @"SELECT Corte_Web,
@@ -170,7 +170,7 @@ RETURNING Id;";
    AND Duracao_Ms IS NOT NULL
  ORDER BY Id DESC
  LIMIT 1;";
-        await using var reader = await command.ExecuteReaderAsync(
+        using var reader = await command.ExecuteReaderAsync(
             cancellationToken);
         if (!await reader.ReadAsync(cancellationToken))
         {
@@ -196,9 +196,9 @@ RETURNING Id;";
     public async Task<DateTime?> ObterUltimoCorteWebAsync(
         CancellationToken cancellationToken = default)
     {
-        await using var connection = _connectionFactory.CriarConexao();
+        using var connection = _connectionFactory.CriarConexao();
         await connection.OpenAsync(cancellationToken);
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
         // Needs only Corte_Web, so a successful ATUALIZAR row with Corte_Web set counts even if
         // Fim_Local or Duracao_Ms were NULL.
         command.CommandText = @"SELECT Corte_Web

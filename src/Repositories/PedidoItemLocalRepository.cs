@@ -37,10 +37,10 @@ public sealed class PedidoItemLocalRepository
         // The next-order lookup, the duplicate check, the inserts, the totals recalculation and
         // the audit update all share one transaction. A failure at any step rolls back the item
         // and all of its variations together.
-        await using SqliteConnection connection = _connectionFactory.CriarConexao();
+        using SqliteConnection connection = _connectionFactory.CriarConexao();
         await connection.OpenAsync(cancellationToken);
 
-        await using SqliteTransaction transaction = connection.BeginTransaction();
+        using SqliteTransaction transaction = connection.BeginTransaction();
 
         // This also acts as the draft check: it throws when the order is missing or its Status is
         // not 'N'. That happens before anything is written.
@@ -72,7 +72,7 @@ public sealed class PedidoItemLocalRepository
         item.DataCriacaoLocal = agora;
         item.DataAlteracaoLocal = agora;
 
-        await using SqliteCommand inserirItem = connection.CreateCommand();
+        using SqliteCommand inserirItem = connection.CreateCommand();
         inserirItem.Transaction = transaction;
         inserirItem.CommandText =
             """
@@ -141,12 +141,12 @@ public sealed class PedidoItemLocalRepository
             return [];
         }
 
-        await using SqliteConnection connection = _connectionFactory.CriarConexao();
+        using SqliteConnection connection = _connectionFactory.CriarConexao();
         await connection.OpenAsync(cancellationToken);
 
         var itens = new List<PedidoItem>();
 
-        await using (SqliteCommand command = connection.CreateCommand())
+        using (SqliteCommand command = connection.CreateCommand())
         {
             command.CommandText =
                 """
@@ -164,7 +164,7 @@ public sealed class PedidoItemLocalRepository
                 """;
             command.Parameters.AddWithValue("$pedidoId", pedidoIdLocal);
 
-            await using SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken);
+            using SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken);
             while (await reader.ReadAsync(cancellationToken))
             {
                 itens.Add(new PedidoItem
@@ -193,7 +193,7 @@ public sealed class PedidoItemLocalRepository
             item => item.IdLocal,
             _ => new List<PedidoItemVariacao>());
 
-        await using (SqliteCommand command = connection.CreateCommand())
+        using (SqliteCommand command = connection.CreateCommand())
         {
             // Variations are ordered by item Ordem, then CodBanho, Banho, Tamanho and Produto.
             // Each item's list keeps that order because rows are appended as they are read.
@@ -229,7 +229,7 @@ public sealed class PedidoItemLocalRepository
                 """;
             command.Parameters.AddWithValue("$pedidoId", pedidoIdLocal);
 
-            await using SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken);
+            using SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken);
             while (await reader.ReadAsync(cancellationToken))
             {
                 var variacao = LerVariacao(reader);
@@ -274,10 +274,10 @@ public sealed class PedidoItemLocalRepository
         // IdLocal 0 is allowed here and marks a variation not yet stored. The Produto check is per
         // item and case-insensitive after trimming.
         ValidarVariacoesParaSalvar(variacoes);
-        await using SqliteConnection connection = _connectionFactory.CriarConexao();
+        using SqliteConnection connection = _connectionFactory.CriarConexao();
         await connection.OpenAsync(cancellationToken);
 
-        await using SqliteTransaction transaction = connection.BeginTransaction();
+        using SqliteTransaction transaction = connection.BeginTransaction();
         DateTime agora = DateTime.Now;
 
         // New variations are inserted first, grouped by their item. The insert assigns IdLocal,
@@ -298,7 +298,7 @@ public sealed class PedidoItemLocalRepository
         // appearing twice.
         ValidarQuantidades(variacoes);
 
-        await using var atualizar = connection.CreateCommand();
+        using var atualizar = connection.CreateCommand();
         atualizar.Transaction = transaction;
         // The EXISTS clause limits the update to variations of this order while it is still a
         // draft. A variation from another order, or an order no longer in status 'N', matches zero
@@ -387,12 +387,12 @@ public sealed class PedidoItemLocalRepository
         }
 
         usuario = ValidarUsuario(usuario);
-        await using SqliteConnection connection = _connectionFactory.CriarConexao();
+        using SqliteConnection connection = _connectionFactory.CriarConexao();
         await connection.OpenAsync(cancellationToken);
 
-        await using SqliteTransaction transaction = connection.BeginTransaction();
+        using SqliteTransaction transaction = connection.BeginTransaction();
 
-        await using var excluir = connection.CreateCommand();
+        using var excluir = connection.CreateCommand();
         excluir.Transaction = transaction;
         // The item is deleted only if it belongs to this order and the order is still a draft.
         // Variations are not deleted here by name, so their removal depends on how the table is
@@ -455,11 +455,11 @@ public sealed class PedidoItemLocalRepository
         }
 
         usuario = ValidarUsuario(usuario);
-        await using SqliteConnection connection = _connectionFactory.CriarConexao();
+        using SqliteConnection connection = _connectionFactory.CriarConexao();
         await connection.OpenAsync(cancellationToken);
-        await using SqliteTransaction transaction = connection.BeginTransaction();
+        using SqliteTransaction transaction = connection.BeginTransaction();
 
-        await using var comando = connection.CreateCommand();
+        using var comando = connection.CreateCommand();
         comando.Transaction = transaction;
         // The quantity is zeroed only if it still equals the expected value. This works as an
         // optimistic check: a change made after the grid was loaded matches no row. The order must
@@ -564,12 +564,12 @@ public sealed class PedidoItemLocalRepository
             return new ResultadoRemocaoObsoletos(Array.Empty<ItemObsoletoRemovido>());
         }
 
-        await using SqliteConnection connection = _connectionFactory.CriarConexao();
+        using SqliteConnection connection = _connectionFactory.CriarConexao();
         await connection.OpenAsync(cancellationToken);
-        await using SqliteTransaction transaction = connection.BeginTransaction();
+        using SqliteTransaction transaction = connection.BeginTransaction();
 
         var candidatos = new List<VariacaoObsoleta>();
-        await using (var selecionar = connection.CreateCommand())
+        using (var selecionar = connection.CreateCommand())
         {
             selecionar.Transaction = transaction;
             // A variation is selected in two cases. The first is when its Produto and
@@ -618,7 +618,7 @@ public sealed class PedidoItemLocalRepository
                 """;
             selecionar.Parameters.AddWithValue("$pedidoId", pedidoIdLocal);
 
-            await using SqliteDataReader reader = await selecionar.ExecuteReaderAsync(
+            using SqliteDataReader reader = await selecionar.ExecuteReaderAsync(
                 cancellationToken);
             while (await reader.ReadAsync(cancellationToken))
             {
@@ -672,7 +672,7 @@ public sealed class PedidoItemLocalRepository
                 cancellationToken);
         }
 
-        await using (var removerVariacao = connection.CreateCommand())
+        using (var removerVariacao = connection.CreateCommand())
         {
             removerVariacao.Transaction = transaction;
             removerVariacao.CommandText = "DELETE FROM Pedido_Item_Variacoes WHERE Id_Local = $id;";
@@ -686,7 +686,7 @@ public sealed class PedidoItemLocalRepository
             }
         }
 
-        await using (var removerItem = connection.CreateCommand())
+        using (var removerItem = connection.CreateCommand())
         {
             removerItem.Transaction = transaction;
             // Any item of the order left without a variation of quantity above zero is deleted.
@@ -780,7 +780,7 @@ public sealed class PedidoItemLocalRepository
         DateTime agora,
         CancellationToken cancellationToken)
     {
-        await using SqliteCommand command = connection.CreateCommand();
+        using SqliteCommand command = connection.CreateCommand();
         command.Transaction = transaction;
         command.CommandText =
             """
@@ -852,7 +852,7 @@ public sealed class PedidoItemLocalRepository
         DateTime agora,
         CancellationToken cancellationToken)
     {
-        await using SqliteCommand inserir = connection.CreateCommand();
+        using SqliteCommand inserir = connection.CreateCommand();
         inserir.Transaction = transaction;
         inserir.CommandText =
             """
@@ -946,7 +946,7 @@ public sealed class PedidoItemLocalRepository
         long pedidoIdLocal,
         CancellationToken cancellationToken)
     {
-        await using SqliteCommand command = connection.CreateCommand();
+        using SqliteCommand command = connection.CreateCommand();
         command.Transaction = transaction;
         // The order is grouped by its own id. A missing or non-draft order therefore yields no
         // row, so the scalar is null. A draft with no items yields 0 + 1 = 1.
@@ -980,7 +980,7 @@ public sealed class PedidoItemLocalRepository
         string colecao,
         CancellationToken cancellationToken)
     {
-        await using SqliteCommand command = connection.CreateCommand();
+        using SqliteCommand command = connection.CreateCommand();
         command.Transaction = transaction;
         command.CommandText =
             """
@@ -1010,7 +1010,7 @@ public sealed class PedidoItemLocalRepository
         DateTime agora,
         CancellationToken cancellationToken)
     {
-        await using SqliteCommand command = connection.CreateCommand();
+        using SqliteCommand command = connection.CreateCommand();
         command.Transaction = transaction;
         command.CommandText =
             """
@@ -1042,7 +1042,7 @@ public sealed class PedidoItemLocalRepository
         DateTime agora,
         CancellationToken cancellationToken)
     {
-        await using SqliteCommand command = connection.CreateCommand();
+        using SqliteCommand command = connection.CreateCommand();
         command.Transaction = transaction;
         command.CommandText =
             """

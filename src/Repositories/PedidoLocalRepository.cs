@@ -136,10 +136,10 @@ public sealed class PedidoLocalRepository
 
         pesquisa = pesquisa?.Trim() ?? "";
 
-        await using var connection = _connectionFactory.CriarConexao();
+        using var connection = _connectionFactory.CriarConexao();
         await connection.OpenAsync(cancellationToken);
 
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
 
         // Orders in status N (Rascunho) or D (Digitado) are always listed, whatever the period, so
         // open work never drops out of view. Only the other statuses are limited to the date
@@ -213,7 +213,7 @@ public sealed class PedidoLocalRepository
 
         var resultado = new List<PedidoResumo>();
 
-        await using var reader = await command.ExecuteReaderAsync(
+        using var reader = await command.ExecuteReaderAsync(
             cancellationToken);
 
         while (await reader.ReadAsync(cancellationToken))
@@ -249,17 +249,17 @@ public sealed class PedidoLocalRepository
         long idLocal,
         CancellationToken cancellationToken = default)
     {
-        await using var connection = _connectionFactory.CriarConexao();
+        using var connection = _connectionFactory.CriarConexao();
         await connection.OpenAsync(cancellationToken);
 
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
 
         command.CommandText = SqlSelecionar + @"
  WHERE Id_Local = $idLocal;";
 
         command.Parameters.AddWithValue("$idLocal", idLocal);
 
-        await using var reader = await command.ExecuteReaderAsync(
+        using var reader = await command.ExecuteReaderAsync(
             cancellationToken);
 
         // Returns null when no row has this id. The single-row read relies on Id_Local being the
@@ -305,13 +305,13 @@ public sealed class PedidoLocalRepository
             contextoAcesso.Autenticado.CodRepr,
             agora);
 
-        await using var connection = _connectionFactory.CriarConexao();
+        using var connection = _connectionFactory.CriarConexao();
         await connection.OpenAsync(cancellationToken);
 
-        await using var transaction =
+        using var transaction =
             connection.BeginTransaction();
 
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
         command.Transaction = transaction;
 
         // The copy clears the web and Asix numbers, resets status to N with new dates, zeroes the
@@ -450,7 +450,7 @@ SELECT CASE
             "$pedidoOrigemId",
             pedidoOrigemId);
 
-        await using (var reader = await command.ExecuteReaderAsync(
+        using (var reader = await command.ExecuteReaderAsync(
             cancellationToken))
         {
             while (await reader.ReadAsync(cancellationToken))
@@ -547,17 +547,17 @@ SELECT $novoItemId, Produto, Referencia_Normal,
     {
         var ids = new List<long>();
 
-        await using var connection = _connectionFactory.CriarConexao();
+        using var connection = _connectionFactory.CriarConexao();
         await connection.OpenAsync(cancellationToken);
 
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
         command.CommandText = @"SELECT Id_Local
   FROM Pedidos
  WHERE Status = 'D'
    AND Data_Transmissao_Local IS NULL
  ORDER BY Id_Local;";
 
-        await using var reader = await command.ExecuteReaderAsync(
+        using var reader = await command.ExecuteReaderAsync(
             cancellationToken);
 
         while (await reader.ReadAsync(cancellationToken))
@@ -575,10 +575,10 @@ SELECT $novoItemId, Produto, Referencia_Normal,
     {
         var numeros = new List<string>();
 
-        await using var connection = _connectionFactory.CriarConexao();
+        using var connection = _connectionFactory.CriarConexao();
         await connection.OpenAsync(cancellationToken);
 
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
         command.CommandText = @"SELECT NumPed_Web
   FROM Pedidos
  WHERE Status IN ('T', 'I')
@@ -591,7 +591,7 @@ SELECT $novoItemId, Produto, Referencia_Normal,
           AND usuario.Perfil = 7
    );";
 
-        await using var reader = await command.ExecuteReaderAsync(
+        using var reader = await command.ExecuteReaderAsync(
             cancellationToken);
 
         while (await reader.ReadAsync(cancellationToken))
@@ -631,10 +631,10 @@ SELECT $novoItemId, Produto, Referencia_Normal,
             return Array.Empty<string>();
         }
 
-        await using var connection = _connectionFactory.CriarConexao();
+        using var connection = _connectionFactory.CriarConexao();
         await connection.OpenAsync(cancellationToken);
 
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
         // "Status <> $status" skips rows already in the target status. As a result, RETURNING
         // lists only orders that actually changed, and repeated polling does not report them
         // again.
@@ -666,7 +666,7 @@ SELECT $novoItemId, Produto, Referencia_Normal,
 
         var importados = new List<string>();
 
-        await using var reader = await command.ExecuteReaderAsync(
+        using var reader = await command.ExecuteReaderAsync(
             cancellationToken);
 
         // The rows must be read through to the end for the UPDATE … RETURNING to complete. Only
@@ -704,10 +704,10 @@ SELECT $novoItemId, Produto, Referencia_Normal,
                 nameof(numeroWeb));
         }
 
-        await using var connection = _connectionFactory.CriarConexao();
+        using var connection = _connectionFactory.CriarConexao();
         await connection.OpenAsync(cancellationToken);
 
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
         command.CommandText = @"UPDATE Pedidos
    SET NumPed_Web = $numeroWeb,
        Status = 'T',
@@ -770,10 +770,10 @@ WHERE json_extract(Dados,'$.PedidoNormalUid') COLLATE NOCASE =
                 "Seu perfil não permite cancelar pedidos.");
         }
 
-        await using var connection = _connectionFactory.CriarConexao();
+        using var connection = _connectionFactory.CriarConexao();
         await connection.OpenAsync(cancellationToken);
 
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
         // Only orders in N or D can be cancelled. Orders that are transmitted, imported, invoiced
         // or already cancelled are left untouched, and the call throws.
         command.CommandText = @"UPDATE Pedidos
@@ -821,13 +821,13 @@ WHERE json_extract(Dados,'$.PedidoNormalUid') COLLATE NOCASE =
                     pedido.DataCriacaoLocal));
         }
 
-        await using var connection = _connectionFactory.CriarConexao();
+        using var connection = _connectionFactory.CriarConexao();
         await connection.OpenAsync(cancellationToken);
 
-        await using var transaction =
+        using var transaction =
             connection.BeginTransaction();
 
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
         command.Transaction = transaction;
 
         command.CommandText = @"INSERT INTO Pedidos (
@@ -918,13 +918,13 @@ VALUES (
         Pedido pedido,
         CancellationToken cancellationToken)
     {
-        await using var connection = _connectionFactory.CriarConexao();
+        using var connection = _connectionFactory.CriarConexao();
         await connection.OpenAsync(cancellationToken);
 
-        await using var transaction =
+        using var transaction =
             connection.BeginTransaction();
 
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
         command.Transaction = transaction;
 
         // Status = 'N' in the WHERE keeps this from ever changing an order that has left draft,
@@ -1315,10 +1315,10 @@ VALUES (
             string representantePadrao,
             CancellationToken cancellationToken)
     {
-        await using var connection = _connectionFactory.CriarConexao();
+        using var connection = _connectionFactory.CriarConexao();
         await connection.OpenAsync(cancellationToken);
 
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
 
         command.CommandText = @"SELECT CodRepr
   FROM Usuarios

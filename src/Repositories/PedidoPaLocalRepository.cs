@@ -17,14 +17,14 @@ INSERT OR IGNORE INTO OFF_PA_Sequencia VALUES(1,0);";
  /// The schema script is run on every call because it only creates what is missing and seeds the
  /// single sequence row. Administrators see every representative's orders, newest rows first.
  /// </summary>
- public async Task<IReadOnlyList<PedidoPa>> ListarAsync(SessaoUsuario sessao){ if(!sessao.PodeGerenciarPedidos) throw new UnauthorizedAccessException(); await using var c=factory.CriarConexao(); await c.OpenAsync(); await using var q=c.CreateCommand(); q.CommandText=Schema; await q.ExecuteNonQueryAsync();
- q.CommandText="SELECT Dados FROM OFF_Pedido_PA WHERE ($admin=1 OR Representante=$rep) ORDER BY rowid DESC"; q.Parameters.AddWithValue("$admin",sessao.PerfilAdministrador?1:0); q.Parameters.AddWithValue("$rep",sessao.CodRepr); await using var r=await q.ExecuteReaderAsync(); var lista=new List<PedidoPa>(); while(await r.ReadAsync())lista.Add(JsonSerializer.Deserialize<PedidoPa>(r.GetString(0))!); return lista;}
+ public async Task<IReadOnlyList<PedidoPa>> ListarAsync(SessaoUsuario sessao){ if(!sessao.PodeGerenciarPedidos) throw new UnauthorizedAccessException(); using var c=factory.CriarConexao(); await c.OpenAsync(); using var q=c.CreateCommand(); q.CommandText=Schema; await q.ExecuteNonQueryAsync();
+ q.CommandText="SELECT Dados FROM OFF_Pedido_PA WHERE ($admin=1 OR Representante=$rep) ORDER BY rowid DESC"; q.Parameters.AddWithValue("$admin",sessao.PerfilAdministrador?1:0); q.Parameters.AddWithValue("$rep",sessao.CodRepr); using var r=await q.ExecuteReaderAsync(); var lista=new List<PedidoPa>(); while(await r.ReadAsync())lista.Add(JsonSerializer.Deserialize<PedidoPa>(r.GetString(0))!); return lista;}
  /// <summary>
  /// Only administrators may save another representative's order. Validation runs before any
  /// connection is opened.
  /// </summary>
- public async Task SalvarAsync(PedidoPa p, SessaoUsuario sessao, byte[]? pdf=null, bool transmissao=false){ p.Validar(); if(!sessao.PodeGerenciarPedidos || (!sessao.PerfilAdministrador && p.Representante!=sessao.CodRepr)) throw new UnauthorizedAccessException("Pedido de outro representante."); await using var c=factory.CriarConexao(); await c.OpenAsync(); await using var q=c.CreateCommand(); q.CommandText=Schema; await q.ExecuteNonQueryAsync(); await using var tx=c.BeginTransaction(); q.Transaction=tx;
- q.CommandText="SELECT Status,Revisao,Representante FROM OFF_Pedido_PA WHERE Id=$id"; q.Parameters.AddWithValue("$id",p.Id); string? anterior=null; int revisao=0; await using(var r=await q.ExecuteReaderAsync()){ if(await r.ReadAsync()){anterior=r.GetString(0);revisao=r.GetInt32(1); if(r.GetString(2)!=p.Representante) throw new InvalidOperationException("Representante não pode ser alterado.");}}
+ public async Task SalvarAsync(PedidoPa p, SessaoUsuario sessao, byte[]? pdf=null, bool transmissao=false){ p.Validar(); if(!sessao.PodeGerenciarPedidos || (!sessao.PerfilAdministrador && p.Representante!=sessao.CodRepr)) throw new UnauthorizedAccessException("Pedido de outro representante."); using var c=factory.CriarConexao(); await c.OpenAsync(); using var q=c.CreateCommand(); q.CommandText=Schema; await q.ExecuteNonQueryAsync(); using var tx=c.BeginTransaction(); q.Transaction=tx;
+ q.CommandText="SELECT Status,Revisao,Representante FROM OFF_Pedido_PA WHERE Id=$id"; q.Parameters.AddWithValue("$id",p.Id); string? anterior=null; int revisao=0; using(var r=await q.ExecuteReaderAsync()){ if(await r.ReadAsync()){anterior=r.GetString(0);revisao=r.GetInt32(1); if(r.GetString(2)!=p.Representante) throw new InvalidOperationException("Representante não pode ser alterado.");}}
  // The stored revision must match the caller's copy, otherwise another save happened in between. A
  // normal save may only write N or D over a row that is not yet D or T. A transmission save must
  // move a D or T row to T, and it must carry the web number and the PDF.
@@ -49,4 +49,6 @@ DELETE FROM OFF_ItemPed_PA WHERE PedidoId=$id;"; q.Parameters.AddWithValue("$rep
  /// The representative is also matched in the query, so a caller-supplied Id that belongs to
  /// another representative returns null.
  /// </summary>
- public async Task<byte[]?> LerPdfAsync(PedidoPa p, SessaoUsuario sessao){ if(!sessao.PodeGerenciarPedidos || (!sessao.PerfilAdministrador && p.Representante!=sessao.CodRepr)) throw new UnauthorizedAccessException(); await using var c=factory.CriarConexao(); await c.OpenAsync(); await using var q=c.CreateCommand(); q.CommandText="SELECT Pdf FROM OFF_Pedido_PA WHERE Id=$id AND Representante=$rep"; q.Parameters.AddWithValue("$id",p.Id);q.Parameters.AddWithValue("$rep",p.Representante); return await q.ExecuteScalarAsync() as byte[]; }}
+ public async Task<byte[]?> LerPdfAsync(PedidoPa p, SessaoUsuario sessao){ if(!sessao.PodeGerenciarPedidos || (!sessao.PerfilAdministrador && p.Representante!=sessao.CodRepr)) throw new UnauthorizedAccessException(); using var c=factory.CriarConexao(); await c.OpenAsync(); using var q=c.CreateCommand(); q.CommandText="SELECT Pdf FROM OFF_Pedido_PA WHERE Id=$id AND Representante=$rep"; q.Parameters.AddWithValue("$id",p.Id);q.Parameters.AddWithValue("$rep",p.Representante); return await q.ExecuteScalarAsync() as byte[]; }
+ public static PedidoResumo MontarResumo(PedidoPa pedido) => throw new NotImplementedException(); // TEMPORARY
+}

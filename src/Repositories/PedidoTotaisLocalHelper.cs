@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
-namespace OFF.Repositories; internal static class PedidoTotaisLocalHelper { public static async Task RecalcularAsync(SqliteConnection connection, SqliteTransaction transaction, long pedidoIdLocal, CancellationToken cancellationToken) { await using var command=connection.CreateCommand(); command.Transaction=transaction; command.CommandText=@"WITH Linhas AS (
+namespace OFF.Repositories; internal static class PedidoTotaisLocalHelper { public static async Task RecalcularAsync(SqliteConnection connection, SqliteTransaction transaction, long pedidoIdLocal, CancellationToken cancellationToken) { using var command=connection.CreateCommand(); command.Transaction=transaction; command.CommandText=@"WITH Linhas AS (
     SELECT i.Pedido_Id_Local,
            v.Referencia_Normal,
            v.CodTer,

@@ -1,3 +1,4 @@
+using OFF.Models;
 namespace OFF.Repositories;
 
 public sealed class PedidoTransmissaoLocalRepository
@@ -53,7 +54,7 @@ public sealed class PedidoTransmissaoLocalRepository
         // skip this and the check below, leaving their stored data untouched.
         if (!transmitido)
         {
-            await using var conexao = _connectionFactory.CriarConexao();
+            using var conexao = _connectionFactory.CriarConexao();
             await conexao.OpenAsync(cancellationToken);
             using var transacao = conexao.BeginTransaction();
             await VinculoClientePedido.AtualizarNaoTransmitidosAsync(
@@ -76,7 +77,7 @@ public sealed class PedidoTransmissaoLocalRepository
         // not yet sent.
         if (!transmitido)
         {
-            await using var conexao = _connectionFactory.CriarConexao();
+            using var conexao = _connectionFactory.CriarConexao();
             await conexao.OpenAsync(cancellationToken);
             await VinculoClientePedido.ValidarTransmissaoAsync(conexao, pedido, cancellationToken);
         }
@@ -207,7 +208,7 @@ public sealed class PedidoTransmissaoLocalRepository
         {
             PerfilAutenticado = await new UsuarioLocalRepository(_connectionFactory)
                 .ObterAsync(pedido.UsuarioAutenticado, cancellationToken) is { } usuario
-                    ? usuario.Perfil
+                    ? usuario.Perfil ?? 0
                     : throw new InvalidOperationException(
                         "Atualize a base para identificar o perfil do autor do pedido."),
             IdLocal = pedido.IdLocal,
@@ -261,9 +262,9 @@ public sealed class PedidoTransmissaoLocalRepository
         CancellationToken cancellationToken)
     {
         var resultado = new List<ItemPedSnapshot>();
-        await using var conexao = _connectionFactory.CriarConexao();
+        using var conexao = _connectionFactory.CriarConexao();
         await conexao.OpenAsync(cancellationToken);
-        await using var comando = conexao.CreateCommand();
+        using var comando = conexao.CreateCommand();
         comando.CommandText = """
 SELECT ItemPed, CodigoProduto, Qtde, ListaPreco
   FROM Pedido_ItemPed
@@ -271,7 +272,7 @@ SELECT ItemPed, CodigoProduto, Qtde, ListaPreco
  ORDER BY ItemPed;
 """;
         comando.Parameters.AddWithValue("$pedidoId", pedidoId);
-        await using var reader = await comando.ExecuteReaderAsync(cancellationToken);
+        using var reader = await comando.ExecuteReaderAsync(cancellationToken);
         while (await reader.ReadAsync(cancellationToken))
         {
             resultado.Add(new ItemPedSnapshot(
@@ -292,9 +293,9 @@ SELECT ItemPed, CodigoProduto, Qtde, ListaPreco
         CancellationToken cancellationToken)
     {
         var resultado = new List<Models.PedidoTransmissaoListaPv>();
-        await using var conexao = _connectionFactory.CriarConexao();
+        using var conexao = _connectionFactory.CriarConexao();
         await conexao.OpenAsync(cancellationToken);
-        await using var comando = conexao.CreateCommand();
+        using var comando = conexao.CreateCommand();
         comando.CommandText = """
 SELECT ItemKit, ItemPed, CodProd, Qtd, Marca
   FROM Pedido_ListaPV
@@ -302,7 +303,7 @@ SELECT ItemKit, ItemPed, CodProd, Qtd, Marca
  ORDER BY ItemPed, ItemKit;
 """;
         comando.Parameters.AddWithValue("$pedidoId", pedidoId);
-        await using var reader = await comando.ExecuteReaderAsync(cancellationToken);
+        using var reader = await comando.ExecuteReaderAsync(cancellationToken);
         while (await reader.ReadAsync(cancellationToken))
         {
             resultado.Add(new Models.PedidoTransmissaoListaPv
@@ -327,9 +328,9 @@ SELECT ItemKit, ItemPed, CodProd, Qtd, Marca
         string representantePadrao,
         CancellationToken cancellationToken)
     {
-        await using var conexao = _connectionFactory.CriarConexao();
+        using var conexao = _connectionFactory.CriarConexao();
         await conexao.OpenAsync(cancellationToken);
-        await using var comando = conexao.CreateCommand();
+        using var comando = conexao.CreateCommand();
         comando.CommandText = """
 SELECT CodRepr
   FROM Usuarios

@@ -29,7 +29,7 @@ public sealed class RelatorioLocalRepository
             }
             return dc;
         }
-        await using var connection = _factory.CriarConexao(); await connection.OpenAsync(); await using var command = connection.CreateCommand();
+        using var connection = _factory.CriarConexao(); await connection.OpenAsync(); using var command = connection.CreateCommand();
         if (tipo == TipoRelatorioLocal.Clientes)
         {
             command.CommandText = """
@@ -84,7 +84,7 @@ SELECT DISTINCT SUBSTR(Referencia,1,6) || ' ' || SUBSTR(Referencia,9) AS Referê
             for (var i = 0; i < reader.FieldCount; i++) row[i] = reader.IsDBNull(i) ? DBNull.Value : reader.GetValue(i);
             table.Rows.Add(row);
         }
-        if (tipo == TipoRelatorioLocal.TabelaPreco)
+        if (tipo == TipoRelatorioLocal.Precos)
         {
             // Markup and tax multiply rather than add. With tabela 10 and ipi on, the factor is
             // 1.10 × 1.078 = 1.1858, so a price of 100 becomes 118.58.

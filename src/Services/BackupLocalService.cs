@@ -103,7 +103,7 @@ public sealed class BackupLocalService
             var manifesto = new BackupManifesto(
                 Formato: 1,
                 Aplicacao: "Garriren Conecta",
-                VersaoAplicacao: _versaoAplicacao,
+                Versao: _versaoAplicacao,
                 CriadoEm: DateTime.Now,
                 Computador: Environment.MachineName,
                 TamanhoBanco: new FileInfo(bancoTemporario).Length,
@@ -371,8 +371,8 @@ public sealed class BackupLocalService
             DefaultTimeout = 15
         }.ToString();
 
-        await using var conexaoOrigem = new Microsoft.Data.Sqlite.SqliteConnection(csOrigem);
-        await using var conexaoDestino = new Microsoft.Data.Sqlite.SqliteConnection(csDestino);
+        using var conexaoOrigem = new Microsoft.Data.Sqlite.SqliteConnection(csOrigem);
+        using var conexaoDestino = new Microsoft.Data.Sqlite.SqliteConnection(csDestino);
 
         await conexaoOrigem.OpenAsync(cancellationToken);
         await conexaoDestino.OpenAsync(cancellationToken);
@@ -423,10 +423,10 @@ public sealed class BackupLocalService
             DefaultTimeout = 15
         }.ToString();
 
-        await using var connection = new Microsoft.Data.Sqlite.SqliteConnection(connectionString);
+        using var connection = new Microsoft.Data.Sqlite.SqliteConnection(connectionString);
         await connection.OpenAsync(cancellationToken);
 
-        await using var integridade = connection.CreateCommand();
+        using var integridade = connection.CreateCommand();
         integridade.CommandText = "PRAGMA integrity_check;";
         var resultado = Convert.ToString(await integridade.ExecuteScalarAsync(cancellationToken));
         if (!string.Equals(resultado, "ok", StringComparison.OrdinalIgnoreCase))
@@ -455,7 +455,7 @@ public sealed class BackupLocalService
         string sql,
         CancellationToken cancellationToken)
     {
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
         command.CommandText = sql;
         var valor = await command.ExecuteScalarAsync(cancellationToken);
         // Convert.ToInt32 turns a null result into 0, for example when Schema_Versao has no row
@@ -465,7 +465,7 @@ public sealed class BackupLocalService
 
     private async Task<string> CalcularSha256Async(string arquivo, CancellationToken cancellationToken)
     {
-        await using var stream = File.OpenRead(arquivo);
+        using var stream = File.OpenRead(arquivo);
         var hash = await System.Security.Cryptography.SHA256.HashDataAsync(stream, cancellationToken);
         return Convert.ToHexString(hash);
     }

@@ -60,7 +60,7 @@ public sealed class BackupNuvemService
                 return;
             }
 
-            await using var arquivo = File.OpenRead(backup.Arquivo);
+            using var arquivo = File.OpenRead(backup.Arquivo);
             using var formulario = new MultipartFormDataContent
             {
                 { new StringContent(_contextoAcesso.Autenticado.CodRepr.Trim()), "representante" },
@@ -224,8 +224,8 @@ public sealed class BackupNuvemService
         var temporario = Path.GetFullPath(destino) + ".tmp";
         try
         {
-            await using (var origem = await resposta.Content.ReadAsStreamAsync(cancellationToken))
-            await using (var arquivo = File.Create(temporario))
+            using (var origem = await resposta.Content.ReadAsStreamAsync(cancellationToken))
+            using (var arquivo = File.Create(temporario))
             {
                 await origem.CopyToAsync(arquivo, cancellationToken);
                 await arquivo.FlushAsync(cancellationToken);
@@ -306,7 +306,7 @@ public sealed class BackupNuvemService
         string arquivo,
         CancellationToken cancellationToken)
     {
-        await using var stream = File.OpenRead(arquivo);
+        using var stream = File.OpenRead(arquivo);
         var hash = await SHA256.HashDataAsync(stream, cancellationToken);
         return Convert.ToHexString(hash);
     }

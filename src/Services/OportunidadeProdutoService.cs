@@ -6,8 +6,8 @@ public static partial class OportunidadeProdutoService
 {
     public const string MensagemIndisponivel = "Estoque indisponível para este produto.";
 
-    [GeneratedRegex(@"^\s*([0-9]{6})\s+([0-9]{2})\s*$", RegexOptions.CultureInvariant)]
-    private static partial Regex LegendaRegex();
+    private static readonly Regex Legenda = new(@"^\s*([0-9]{6})\s+([0-9]{2})\s*$", RegexOptions.CultureInvariant);
+    private static Regex LegendaRegex() => Legenda;
 
     public static string? ChaveDaLegenda(string? legenda)
     {

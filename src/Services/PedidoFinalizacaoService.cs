@@ -65,7 +65,7 @@ public sealed class PedidoFinalizacaoService
         // stays null otherwise.
         var snapshot = financeiro?.PossuiVencidas == true ? financeiro.CriarSnapshot() : null;
 
-        await using var connection = this.connectionFactory.CriarConexao();
+        using var connection = this.connectionFactory.CriarConexao();
         await connection.OpenAsync(cancellationToken);
         // Everything after this point runs in one transaction, so an exception in any step leaves
         // the draft unchanged. The header update is deliberately the first write: if the order is
@@ -211,7 +211,7 @@ public sealed class PedidoFinalizacaoService
         DateTime agora,
         CancellationToken cancellationToken)
     {
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
         command.Transaction = transaction;
         command.CommandText = """
             UPDATE Pedidos
@@ -250,7 +250,7 @@ public sealed class PedidoFinalizacaoService
         long pedidoId,
         CancellationToken cancellationToken)
     {
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
         command.Transaction = transaction;
         // Child rows are deleted before Pedido_Itens. Variation rows are not deleted here.
         command.CommandText = """
@@ -270,7 +270,7 @@ public sealed class PedidoFinalizacaoService
         DateTime agora,
         CancellationToken cancellationToken)
     {
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
         command.Transaction = transaction;
         // The clone clears the external numbers and the transmission date, zeroes the totals
         // (recalculated later) and points Pedido_Origem_Uid at the source order's Pedido_Uid. The
@@ -404,7 +404,7 @@ public sealed class PedidoFinalizacaoService
         DateTime agora,
         CancellationToken cancellationToken)
     {
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
         command.Transaction = transaction;
         command.CommandText = """
             INSERT INTO Pedido_Itens (
@@ -434,7 +434,7 @@ public sealed class PedidoFinalizacaoService
         DateTime agora,
         CancellationToken cancellationToken)
     {
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
         command.Transaction = transaction;
         command.CommandText = """
             INSERT INTO Pedido_Item_Variacoes (
@@ -484,7 +484,7 @@ public sealed class PedidoFinalizacaoService
         string? marca,
         CancellationToken cancellationToken)
     {
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
         command.Transaction = transaction;
         command.CommandText = """
             INSERT INTO Pedido_ItemPed (
@@ -532,7 +532,7 @@ public sealed class PedidoFinalizacaoService
         string? marca,
         CancellationToken cancellationToken)
     {
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
         command.Transaction = transaction;
         command.CommandText = """
             INSERT INTO Pedido_ListaPV (
@@ -561,7 +561,7 @@ public sealed class PedidoFinalizacaoService
         DateTime agora,
         CancellationToken cancellationToken)
     {
-        await using var command = connection.CreateCommand();
+        using var command = connection.CreateCommand();
         command.Transaction = transaction;
         command.CommandText = """
             INSERT INTO Pedido_Alertas_Financeiros (
@@ -628,7 +628,7 @@ public sealed class PedidoFinalizacaoService
 
         CompradorPedidoValidacao.Validar(pedido.Comprador, pedido.NumeroLocal);
 
-        if (pedido.IdLocal <= 0 || pedido.Status != PedidoStatus.Rascunho)
+        if (pedido.IdLocal <= 0 || pedido.Status != StatusPedido.Rascunho)
         {
             throw new InvalidOperationException("Somente um pedido em rascunho pode ser finalizado.");
         }

@@ -1,5 +1,6 @@
 using System.Globalization;
 using OFF.Models;
+using PdfSharp;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 

@@ -125,7 +125,7 @@ public sealed class PedidoWebCopiaService(
                 var item = await montagemService.MontarAsync(
                     1,
                     grupo.Key,
-                    exigirDisponibilidade: true,
+                    incluirObsoletos: false,
                     cancellationToken);
                 // Repeated lines of the same product are summed, ignoring case. For example, two
                 // lines of 3 and 4 for one product become 7.

@@ -1,0 +1,8 @@
+// TEMPORARY shell so the build compiles; replaced by the real form.
+using OFF.Models;
+using OFF.Repositories;
+using OFF.Services;
+
+namespace OFF.Forms;
+
+public sealed class EmailConfigForm : BaseForm { }

@@ -1,0 +1,3 @@
+// TEMPORARY shell
+namespace OFF.Services;
+public sealed partial class CatalogoOportunidadesService { public static void ValidarPacote(byte[] pacote) => throw new NotImplementedException(); }
