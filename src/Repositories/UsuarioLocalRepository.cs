@@ -102,4 +102,31 @@ public sealed class UsuarioLocalRepository
         }
         transaction.Commit();
     }
+
+    /// <summary>Names of the local-only users, for the administrator's delete dialog.</summary>
+    public async Task<IReadOnlyList<string>> ListarExclusivosLocaisAsync(SessaoUsuario admin, CancellationToken cancellationToken = default)
+    {
+        if (!admin.PerfilAdministrador) throw new UnauthorizedAccessException("Somente o administrador pode consultar usuários locais.");
+        using var connection = _connectionFactory.CriarConexao();
+        await connection.OpenAsync(cancellationToken);
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT Usuario FROM UsuariosExclusivosLocais ORDER BY Usuario;";
+        using var reader = await command.ExecuteReaderAsync(cancellationToken);
+        var usuarios = new List<string>();
+        while (await reader.ReadAsync(cancellationToken)) usuarios.Add(reader.GetString(0));
+        return usuarios;
+    }
+
+    /// <summary>Only the administrator deletes local-only users; web users are not touched.</summary>
+    public async Task ExcluirExclusivoLocalAsync(SessaoUsuario admin, string usuario, CancellationToken cancellationToken = default)
+    {
+        if (!admin.PerfilAdministrador) throw new UnauthorizedAccessException("Somente o administrador pode excluir usuários locais.");
+        using var connection = _connectionFactory.CriarConexao();
+        await connection.OpenAsync(cancellationToken);
+        using var command = connection.CreateCommand();
+        command.CommandText = "DELETE FROM UsuariosExclusivosLocais WHERE Usuario = $usuario;";
+        command.Parameters.AddWithValue("$usuario", usuario.Trim());
+        if (await command.ExecuteNonQueryAsync(cancellationToken) != 1)
+            throw new InvalidDataException("O usuário local não foi encontrado.");
+    }
 }
