@@ -21,6 +21,16 @@ public class SistemaTests
         return comando.ExecuteScalar();
     }
 
+    internal static async Task Web(ConexaoConfig banco, string sql, params object[] valores)
+    {
+        using var conexao = new SqlConnectionFactory(banco).CriarConexao();
+        await conexao.OpenAsync();
+        using var comando = conexao.CreateCommand();
+        comando.CommandText = sql;
+        for (var i = 0; i < valores.Length; i++) comando.Parameters.AddWithValue("@p" + i, valores[i]);
+        await comando.ExecuteNonQueryAsync();
+    }
+
     internal static (BackupLocalService Servico, string Banco, string Pasta) NovoBackup()
     {
         var pasta = Path.Combine(TestEnv.Raiz, "backup-" + Guid.NewGuid().ToString("N"));
@@ -81,5 +91,27 @@ public class SistemaTests
         await usuarios.ExcluirExclusivoLocalAsync(Admin, "LOJA");
         Assert.Empty(await usuarios.ListarExclusivosLocaisAsync(Admin));
         Assert.False((await new LoginService(usuarios).AutenticarAsync("loja", "12345678")).Sucesso);
+    }
+
+    [Fact]
+    public async Task Senha_muda_primeiro_na_web_e_depois_na_base_local()
+    {
+        var banco = TestEnv.NovoBancoWeb();
+        await Web(banco, "INSERT INTO dbo.Usuarios (Usuario, Nome, Senha, Perfil, Ativo, CodRepr) VALUES ('ANA', 'Ana', @p0, 3, 1, '007');", LoginService.CalcularHashSenha("antiga"));
+        var local = new UsuarioLocalRepository(TestEnv.NovoBancoLocal());
+        var web = new UsuarioWebRepository(new SqlConnectionFactory(banco));
+        await new UsuarioSyncService(web, local).SincronizarAsync();
+        var servico = new AlteracaoSenhaService(local, web);
+
+        var errada = await Assert.ThrowsAsync<InvalidDataException>(() => servico.AlterarAsync("ANA", "outra", "nova1", "nova1"));
+        Assert.Equal("A senha atual está incorreta.", errada.Message);
+        await servico.AlterarAsync("ANA", "antiga", "nova1", "nova1");
+        Assert.Equal(LoginService.CalcularHashSenha("nova1"), (await web.ListarAsync()).Single().Senha);
+        Assert.True((await new LoginService(local).AutenticarAsync("ana", "nova1")).Sucesso);
+
+        // Changed on the web elsewhere: the server refuses and the local password stays.
+        await Web(banco, "UPDATE dbo.Usuarios SET Senha = @p0;", LoginService.CalcularHashSenha("outra"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => servico.AlterarAsync("ANA", "nova1", "nova2", "nova2"));
+        Assert.True((await new LoginService(local).AutenticarAsync("ana", "nova1")).Sucesso);
     }
 }
