@@ -522,7 +522,7 @@ internal sealed class Lote
     {
         if (valor is null or DBNull) return DBNull.Value;
         // A number converts to datetime as days since 1900-01-01.
-        var data = valor is string s ? LerData(s) : new DateTime(1900, 1, 1).AddDays(Convert.ToDouble(valor, Inv));
+        var data = valor switch { string s => LerData(s), DateTime d => d, _ => new DateTime(1900, 1, 1).AddDays(Convert.ToDouble(valor, Inv)) };
         return Texto(soData ? data.Date : data);
     }
 
