@@ -162,8 +162,10 @@ public sealed class ClienteForm : BaseForm
             Font = new Font("Segoe UI", 9F, FontStyle.Bold),
             Alignment = DataGridViewContentAlignment.MiddleLeft,
         };
+        // The font is given here because Mono paints a cell style without one with a null font.
         _grid.DefaultCellStyle = new DataGridViewCellStyle
         {
+            Font = Font,
             BackColor = Color.White,
             ForeColor = Color.FromArgb(32, 33, 36),
             SelectionBackColor = Color.FromArgb(224, 207, 174),
@@ -184,9 +186,9 @@ public sealed class ClienteForm : BaseForm
             CriarColuna(nameof(ClienteResumo.Municipio), "Município", 160),
             CriarColuna(nameof(ClienteResumo.Estado), "UF", 40),
             CriarColuna(nameof(ClienteResumo.Repres), "Rep.", 50),
-            CriarColuna(nameof(ClienteResumo.Telefone), "Telefone", 115),
-            CriarColuna(nameof(ClienteResumo.WhatsApp), "WhatsApp", 115),
-            CriarColuna(nameof(ClienteResumo.DataAlteracao), "Alteração", 120, "dd/MM/yyyy HH:mm"),
+            CriarColuna(nameof(ClienteResumo.Telefone), "Telefone", 130),
+            CriarColuna(nameof(ClienteResumo.WhatsApp), "WhatsApp", 130),
+            CriarColuna(nameof(ClienteResumo.DataAlteracao), "Alteração", 135, "dd/MM/yyyy HH:mm"),
             CriarColuna(nameof(ClienteResumo.Situacao), "Sincronização", 110));
         _grid.CellFormatting += Grid_CellFormatting;
     }
@@ -211,6 +213,7 @@ public sealed class ClienteForm : BaseForm
         if (cores is null) return;
         e.CellStyle.BackColor = cores.Value.Fundo;
         e.CellStyle.ForeColor = cores.Value.Texto;
+        e.CellStyle.SelectionForeColor = cores.Value.Texto;
         e.CellStyle.Font = new Font(_grid.Font, FontStyle.Bold);
     }
 

@@ -152,6 +152,7 @@ public sealed class CobrancaForm : BaseForm
         };
         _grid.DefaultCellStyle = new DataGridViewCellStyle
         {
+            Font = Font, // Mono paints cells of a style without a font with a null font.
             BackColor = Color.White,
             ForeColor = Color.FromArgb(32, 33, 36),
             SelectionBackColor = Color.FromArgb(224, 207, 174),
