@@ -65,6 +65,26 @@ public class ClienteTests
         Assert.Equal("000200", (await repo.ObterPorIdAsync(idNovo))!.CodCliWeb);
     }
 
+    [Fact]
+    public async Task VersaoWebSubstituiEdicaoLocalMantendoIdEDescarteExcluiSoNovos()
+    {
+        var (repo, idWeb) = await RepositorioComClienteWeb();
+        await repo.AtualizarLocalAsync(idWeb, Edicao("EDITADA", "010"), Rep010, DateTime.Now);
+        var idNovo = await repo.InserirLocalAsync(new ClienteNovo("F", "52998224725", null, Edicao("NOVO", "010")), Rep010, DateTime.Now);
+
+        var (incluidos, atualizados) = await repo.AplicarAtualizacaoAsync([
+            new Cliente { CodCliWeb = "000123", RazaoSocial = "WEB NOVA VERSAO", Repres = "010", CodCliAsix = "A9" },
+            new Cliente { CodCliWeb = "000900", RazaoSocial = "OUTRO", Repres = "020" }]);
+        Assert.Equal((1, 1), (incluidos, atualizados));
+        var restaurado = await repo.ObterPorIdAsync(idWeb);
+        Assert.Equal(("WEB NOVA VERSAO", SituacaoSincronizacao.Sincronizado), (restaurado!.RazaoSocial, restaurado.Situacao));
+        Assert.Equal(["000900"], await repo.ListarCodigosSemAsixAsync());
+
+        await repo.ExcluirNovosAsync([idNovo, idWeb]);
+        Assert.Null(await repo.ObterPorIdAsync(idNovo));
+        Assert.NotNull(await repo.ObterPorIdAsync(idWeb));
+    }
+
     [Theory]
     [InlineData("F", "529.982.247-25", true)]
     [InlineData("F", "529.982.247-24", false)]
