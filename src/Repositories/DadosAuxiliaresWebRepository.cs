@@ -11,7 +11,7 @@ namespace OFF.Repositories;
 public sealed class DadosAuxiliaresWebRepository
 {
     private const string SqlRepresentantes = "SELECT Codigo, Razao, Ativo FROM dbo.Web_Representante ORDER BY Codigo;";
-    private const string SqlOrigens = "SELECT Codigo, Descricao FROM dbo.Web_OrigemCliente ORDER BY Codigo;";
+    private const string SqlOrigens = "SELECT Codigo, Descricao FROM dbo.Web_Origens_Cliente ORDER BY Codigo;";
     private readonly SqlConnectionFactory _connectionFactory;
 
     public DadosAuxiliaresWebRepository(SqlConnectionFactory connectionFactory) => _connectionFactory = connectionFactory;
@@ -23,13 +23,13 @@ public sealed class DadosAuxiliaresWebRepository
         await connection.OpenAsync(cancellationToken);
         return new DadosAuxiliares
         {
-            Municipios = await ListarAsync(connection, "SELECT Codigo, Descricao, Estado, Cod_IBGE FROM dbo.Web_Municipio ORDER BY Codigo;",
+            Municipios = await ListarAsync(connection, "SELECT Codigo, Descricao, Estado, Cod_IBGE FROM dbo.Web_Municipios ORDER BY Codigo;",
                 r => new MunicipioCadastro(Texto(r, 0), Texto(r, 1), Texto(r, 2), Texto(r, 3)), cancellationToken),
-            ModelosPedido = await ListarAsync(connection, "SELECT Modelo, Descricao, Tip_Ped FROM dbo.Web_ModeloPedVend ORDER BY Modelo;",
+            ModelosPedido = await ListarAsync(connection, "SELECT Modelo, Descricao, Tip_Ped FROM dbo.Web_Modelos_Pedido ORDER BY Modelo;",
                 r => new ModeloPedidoCadastro(Texto(r, 0), Texto(r, 1), !r.IsDBNull(2) && r.GetBoolean(2)), cancellationToken),
-            TiposVenda = await ListarAsync(connection, "SELECT Tabela, Descricao FROM dbo.Web_TipoVenda ORDER BY Tabela;", LerOpcao, cancellationToken),
-            CondicoesPagamento = await ListarAsync(connection, "SELECT Codigo, Descricao FROM dbo.Web_CondPag ORDER BY Codigo;", LerOpcao, cancellationToken),
-            TiposCliente = await ListarAsync(connection, "SELECT Codigo, Tipo, Descricao FROM dbo.Web_TipoCliente ORDER BY Codigo;",
+            TiposVenda = await ListarAsync(connection, "SELECT Tabela, Descricao FROM dbo.Web_Tipos_Venda ORDER BY Tabela;", LerOpcao, cancellationToken),
+            CondicoesPagamento = await ListarAsync(connection, "SELECT Codigo, Descricao FROM dbo.Web_Condicoes_Pagamento ORDER BY Codigo;", LerOpcao, cancellationToken),
+            TiposCliente = await ListarAsync(connection, "SELECT Codigo, Tipo, Descricao FROM dbo.Web_Tipos_Cliente ORDER BY Codigo;",
                 r => new TipoClienteCadastro(Texto(r, 0), Texto(r, 1), Texto(r, 2)), cancellationToken),
             Representantes = await ListarAsync(connection, SqlRepresentantes, LerRepresentante, cancellationToken),
             OrigensCliente = await ListarAsync(connection, SqlOrigens, LerOpcao, cancellationToken)
