@@ -10,7 +10,7 @@ public sealed class PedidoWebCopiaForm : BaseForm
 
     public PedidoWebCopiaForm()
     {
-        Text = "Garriren Conecta - Pedido baseado em pedido web"; StartPosition = FormStartPosition.CenterParent; FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = MinimizeBox = false; AutoScaleMode = AutoScaleMode.Dpi; ClientSize = new(460, 200);
+        Text = "Garriren Conecta - Pedido baseado em pedido web"; StartPosition = FormStartPosition.CenterParent; FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = MinimizeBox = false; AutoScaleMode = AutoScaleMode.Dpi; ClientSize = new(460, 170);
         TableLayoutPanel layout = new() { Dock = DockStyle.Fill, Padding = new(20), ColumnCount = 1, RowCount = 4 }; layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         TextBox numero = new() { Dock = DockStyle.Fill, MaxLength = 12 };
         layout.Controls.Add(new Label { Text = "Os itens disponíveis do pedido web serão copiados para um novo rascunho.", AutoSize = true, Margin = new(0, 0, 0, 16) });

@@ -114,4 +114,29 @@ public class SistemaTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => servico.AlterarAsync("ANA", "nova1", "nova2", "nova2"));
         Assert.True((await new LoginService(local).AutenticarAsync("ana", "nova1")).Sucesso);
     }
+
+    [Fact]
+    public async Task Pedido_web_vira_rascunho_local_com_os_itens_do_cadastro_ativo()
+    {
+        var banco = TestEnv.NovoBancoWeb();
+        await Web(banco, "INSERT INTO dbo.Web_Pedido (NumPed_Web, TipoVenda, Modelo, Codigo_Cliente, Codigo_Representante, Status, CondPag) VALUES ('000000000123', '03', '01', '000001', '001', 'D', '001');");
+        foreach (var (linha, produto, qtd) in new[] { ("0001", "120001AB01", 3), ("0002", "120001AB01", 4), ("0003", "990001XX01", 1) })
+            await Web(banco, "INSERT INTO dbo.Web_ItemPed (NumPed_Web, ItemPed) VALUES ('000000000123', @p0); INSERT INTO dbo.Web_ListaPV (NumPed_Web, ItemKit, ItemPed, CodProd, Qtd) VALUES ('000000000123', '01', @p0, @p1, @p2);", linha, produto, qtd);
+        var local = TestEnv.NovoBancoLocal();
+        await new ClienteLocalRepository(local).SubstituirTodosAsync([new Cliente { CodCliWeb = "000001", RazaoSocial = "LOJA ALFA", Repres = "001", TipoPessoa = "J" }], DateTime.Now);
+        var produtos = new ProdutoLocalRepository(local);
+        await produtos.SubstituirTodosAsync([new ProdutoReferencia { Item = "120001", Produto = "120001AB01", Referencia = "120001", Colecao = "VERAO", Preco = 25.5m, CodTer = "T1" },
+            new ProdutoReferencia { Item = "120001", Produto = "120001AB02", Referencia = "120001", Colecao = "VERAO", Preco = 25.5m, CodTer = "T1" }], false);
+        var itens = new PedidoItemLocalRepository(local);
+        var servico = new PedidoWebCopiaService(new PedidoWebRepository(new SqlConnectionFactory(banco), "1.0.0"), new PedidoLocalRepository(local, new InstalacaoConfigService()),
+            itens, new PedidoItemMontagemService(produtos), produtos, new ClienteLocalRepository(local), new DadosAuxiliaresLocalRepository(local));
+
+        var copia = await servico.CriarAsync("000000000123", new ContextoAcesso(Admin));
+
+        Assert.Equal(1, copia.ItensIncluidos);
+        Assert.Equal(["1 produto(s) do pedido não existem mais no cadastro ativo."], copia.Avisos);
+        var item = (await itens.ListarAsync(copia.PedidoIdLocal)).Single();
+        Assert.Equal([("120001AB01", 7), ("120001AB02", 0)], item.Variacoes.Select(v => (v.Produto, v.Quantidade)).OrderBy(v => v.Produto));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => servico.CriarAsync("000000000999", new ContextoAcesso(Admin)));
+    }
 }
