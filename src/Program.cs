@@ -18,6 +18,7 @@ internal static class Program
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
+        PdfSharp.Fonts.GlobalFontSettings.FontResolver = new FonteSistemaResolver();
 
         var sqlite = new SqliteConnectionFactory();
         var instalacao = new InstalacaoConfigService();

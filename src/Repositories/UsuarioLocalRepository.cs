@@ -43,6 +43,31 @@ public sealed class UsuarioLocalRepository
         };
     }
 
+    /// <summary>Active representatives (web users with a representative code, neither query nor administrator), for OPERAR COMO.</summary>
+    public async Task<IReadOnlyList<UsuarioAcesso>> ListarRepresentantesAsync(CancellationToken cancellationToken = default)
+    {
+        using var connection = _connectionFactory.CriarConexao();
+        await connection.OpenAsync(cancellationToken);
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+            SELECT Usuario, Nome, Perfil, CodRepr FROM Usuarios
+             WHERE Ativo = 1 AND Perfil NOT IN (1, 5) AND TRIM(IFNULL(CodRepr, '')) <> ''
+             ORDER BY CodRepr, Usuario;
+            """;
+        using var reader = await command.ExecuteReaderAsync(cancellationToken);
+        var usuarios = new List<UsuarioAcesso>();
+        while (await reader.ReadAsync(cancellationToken))
+            usuarios.Add(new UsuarioAcesso
+            {
+                Usuario = reader.GetString(0),
+                Nome = reader.IsDBNull(1) ? null : reader.GetString(1),
+                Perfil = reader.GetInt32(2),
+                Ativo = true,
+                CodRepr = reader.GetString(3)
+            });
+        return usuarios;
+    }
+
     public async Task AtualizarSenhaAsync(string usuario, string novaSenhaHash, CancellationToken cancellationToken = default)
     {
         using var connection = _connectionFactory.CriarConexao();
