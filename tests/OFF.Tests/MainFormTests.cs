@@ -99,17 +99,16 @@ public class MainFormTests
     }
 
     [Theory]
-    [InlineData(StatusPedido.Rascunho, null, false, "PDF|||COPIAR|||CANCELAR")]
-    [InlineData(StatusPedido.Digitado, null, false, "PDF|||COPIAR|||CANCELAR")]
-    [InlineData(StatusPedido.Faturado, "W1", false, "PDF||E-MAIL||COPIAR||")]
-    [InlineData(StatusPedido.Cancelado, null, false, "PDF|||COPIAR||")]
-    [InlineData(StatusPedido.Rascunho, null, true, "||||||")]
+    [InlineData(StatusPedido.Rascunho, null, false, "PDF||COPIAR|CANCELAR")]
+    [InlineData(StatusPedido.Digitado, null, false, "PDF||COPIAR|CANCELAR")]
+    [InlineData(StatusPedido.Faturado, "W1", false, "PDF|E-MAIL|COPIAR|")]
+    [InlineData(StatusPedido.Cancelado, null, false, "PDF||COPIAR|")]
+    [InlineData(StatusPedido.Rascunho, null, true, "|||")]
     public void Botoes_da_linha_conforme_o_pedido(StatusPedido status, string? web, bool auxiliar, string esperado)
     {
         var pedido = new PedidoResumo { Status = status, NumeroWeb = web, Auxiliar = auxiliar ? new PedidoPa() : null };
         var texto = typeof(MainForm).GetMethod("TextoAcaoPedido", Privado)!;
-        Assert.Equal(esperado, string.Join("|", new[] { "colRelatorioPedido", "colEspacoAcoesPdf", "colEmailPedido", "colEspacoAcoesEmail",
-            "colCopiarPedido", "colEspacoAcoesCopiar", "colCancelarPedido" }.Select(c => (string)texto.Invoke(null, [pedido, c])!)));
+        Assert.Equal(esperado, string.Join("|", new[] { "colRelatorioPedido", "colEmailPedido", "colCopiarPedido", "colCancelarPedido" }.Select(c => (string)texto.Invoke(null, [pedido, c])!)));
     }
 
     [Fact]
