@@ -13,8 +13,7 @@ internal static partial class AvisoTextoFormatado
         if (tamanho == 0)
         {
             var atual = caixa.SelectionFont ?? caixa.Font;
-            using var digitacao = new Font(atual, atual.Style ^ estilo);
-            caixa.SelectionFont = digitacao;
+            caixa.SelectionFont = new Font(atual, atual.Style ^ estilo);
             caixa.Focus();
             return;
         }
@@ -28,8 +27,8 @@ internal static partial class AvisoTextoFormatado
         {
             caixa.Select(indice, 1);
             var fonte = caixa.SelectionFont ?? caixa.Font;
-            using var nova = new Font(fonte, remover ? fonte.Style & ~estilo : fonte.Style | estilo);
-            caixa.SelectionFont = nova;
+            // The new font is not disposed: Mono's box keeps the Font object it is given.
+            caixa.SelectionFont = new Font(fonte, remover ? fonte.Style & ~estilo : fonte.Style | estilo);
         }
         caixa.Select(inicio, tamanho);
         caixa.Focus();
