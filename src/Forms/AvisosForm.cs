@@ -435,7 +435,11 @@ internal static partial class AvisoTextoFormatado
                 var estilos = (origem.SelectionFont?.Style ?? FontStyle.Regular) & Estilos;
                 if (estilos == FontStyle.Regular)
                     continue;
-                copia.Select(indice, 1);
+                // One run per style: Mono's RTF reader drops one-character runs.
+                var fim = indice + 1;
+                for (; fim < origem.TextLength; fim++) { origem.Select(fim, 1); if (((origem.SelectionFont?.Style ?? FontStyle.Regular) & Estilos) != estilos) break; }
+                copia.Select(indice, fim - indice);
+                indice = fim - 1;
                 // Disposing the temporary font right after assigning it relies on the box keeping
                 // its own formatting rather than holding on to the Font object.
                 using var estiloFonte = new Font(fonte, estilos);
