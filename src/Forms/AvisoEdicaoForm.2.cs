@@ -15,6 +15,9 @@ public sealed partial class AvisoEdicaoForm
         Text = "Garriren Conecta - Edição de aviso";
         _txtTitulo.Text = aviso.Titulo;
         AvisoTextoFormatado.Carregar(_txtMensagem, aviso);
+        // Mono rebuilds the editor from its plain text while the form is first shown, losing the
+        // formatting; loading it again on Shown keeps it.
+        Shown += (_, _) => AvisoTextoFormatado.Carregar(_txtMensagem, aviso);
         // A target that is no longer an active representative is added to the list, so saving
         // without touching the field keeps the notice's target instead of sending it to everyone.
         var destinos = (List<DestinoAviso>)_cboDestino.DataSource;

@@ -49,18 +49,20 @@ public class AvisosTests
     [Fact]
     public void Edicao_mostra_o_aviso_alterna_negrito_e_salva_com_o_mesmo_id()
     {
-        var aviso = new Aviso(42, "Título", "aviso importante", "009", 3, Ontem, Ontem.AddDays(5), false, Ontem, false, null);
+        var aviso = new Aviso(42, "Título", "aviso importante", "009", 3, Ontem, Ontem.AddDays(5), false, Ontem, false,
+            @"{\rtf1\ansi\deff0{\fonttbl{\f0 Arial;}}\f0 aviso \b importante\b0\par}");
         using var form = new AvisoEdicaoForm([new RepresentanteCadastro("007", "Ana", true), new RepresentanteCadastro("009", "Inativo", false)], aviso);
         form.Show();
+        Application.DoEvents();
         var controles = Todos(form).ToList();
         var editor = controles.OfType<RichTextBox>().Single();
         Assert.Equal(["Título", "009", "URGENTE"], controles.Where(c => c is TextBox || c is ComboBox).Select(c => c.Text));
         Assert.True(controles.OfType<DateTimePicker>().Last().Checked);
+        editor.Select(7, 1);
+        Assert.True(editor.SelectionFont.Bold);
 
         // Bold goes on when part of the selection lacks it and comes off when all of it has it.
         var negrito = controles.OfType<Button>().Single(b => b.Text == "N");
-        editor.Select(6, 10);
-        negrito.PerformClick();
         editor.Select(0, 16);
         negrito.PerformClick();
         editor.Select(0, 1);
