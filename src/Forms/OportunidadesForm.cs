@@ -31,6 +31,7 @@ public sealed class OportunidadesForm : BaseForm
             DoubleBuffered = true;
             AutoScroll = true;
             BackColor = Color.White;
+            TabStop = true;
         }
 
         /// <summary>Scale from image pixels to the client width, leaving room for the scrollbar.</summary>
@@ -117,6 +118,8 @@ public sealed class OportunidadesForm : BaseForm
         protected override void OnMouseClick(MouseEventArgs e)
         {
             base.OnMouseClick(e);
+            // Focus lets the mouse wheel scroll the page.
+            Focus();
             var indice = Hit(e.Location);
             if (e.Button == MouseButtons.Left && indice >= 0) Selecionado?.Invoke(_areas[indice]);
         }
