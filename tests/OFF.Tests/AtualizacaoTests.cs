@@ -1,4 +1,3 @@
-using Microsoft.Data.SqlClient;
 using OFF.Data;
 using OFF.Models;
 using OFF.Repositories;
@@ -13,23 +12,23 @@ public class AtualizacaoTests
 
     sealed class Cenario
     {
-        public SqliteConnectionFactory Local = TestEnv.NovoBancoLocal();
-        public SqlConnectionFactory Web = new(TestEnv.NovoBancoWeb());
-        public UsuarioLocalRepository UsuarioLocal = null!;
-        public DadosAuxiliaresLocalRepository DadosLocal = null!;
-        public AtualizacaoService Atualizacao = null!;
+        public readonly SqliteConnectionFactory Local = TestEnv.NovoBancoLocal();
+        public readonly SqlConnectionFactory Web = new(TestEnv.NovoBancoWeb());
+        public readonly UsuarioLocalRepository UsuarioLocal;
+        public readonly DadosAuxiliaresLocalRepository DadosLocal;
+        public readonly AtualizacaoService Atualizacao;
 
+        /// <summary>The services as Program.Main joins them.</summary>
         public Cenario()
         {
             UsuarioLocal = new(Local);
             DadosLocal = new(Local);
-            var clienteLocal = new ClienteLocalRepository(Local);
-            var pedidoLocal = new PedidoLocalRepository(Local, new Configuration.InstalacaoConfigService());
             Atualizacao = new AtualizacaoService(new UsuarioSyncService(new UsuarioWebRepository(Web), UsuarioLocal), new ClienteWebRepository(Web),
-                clienteLocal, UsuarioLocal, new DadosAuxiliaresWebRepository(Web), DadosLocal,
+                new ClienteLocalRepository(Local), UsuarioLocal, new DadosAuxiliaresWebRepository(Web), DadosLocal,
                 new ParcelaReceberSyncService(new ParcelaReceberWebRepository(Web), new ParcelaReceberLocalRepository(Local)),
                 new ProdutoSyncService(new ProdutoWebRepository(Web), new ProdutoLocalRepository(Local)),
-                new AvisoSyncService(new AvisoWebRepository(Web), new AvisoLocalRepository(Local)), pedidoLocal, new PedidoWebRepository(Web, "1.0"),
+                new AvisoSyncService(new AvisoWebRepository(Web), new AvisoLocalRepository(Local)),
+                new PedidoLocalRepository(Local, new Configuration.InstalacaoConfigService()), new PedidoWebRepository(Web, "1.0"),
                 new HistoricoSincronizacaoRepository(Local), new ProtecaoSincronizacaoWebService(new StatusWebRepository(Web)));
         }
 
@@ -103,8 +102,8 @@ public class AtualizacaoTests
             INSERT INTO dbo.Web_Representante (Codigo, Razao, Ativo) VALUES ('002', 'REPRESENTANTE DOIS', 0);
             INSERT INTO dbo.VW_OFF_PARC_REC_VENC (Cliente, Origem_Base, Razao, Repres, Banco, Documento, Parcela, Vencimento, Situacao, Valor_Parcela, Valor_Pago, Valor_Em_Aberto)
                 VALUES ('000001', 'GARRIREN', 'LOJA A', '001', 'BOLETO - BRADESCO', '5001', '1', DATEADD(day, -3, GETDATE()), 'CARTEIRA EM ABERTO', 150.25, 0, 150.25);
-            INSERT INTO dbo.VW_OFF_PRODUTOS (Item, Produto, Referencia, Colecao, Obsoleto, CodTer, Preco, Promocao)
-                VALUES ('120001', '1200010001', '12000125AB', '25', 0, 'T1', 99.9, 0);
+            INSERT INTO dbo.VW_OFF_PRODUTOS_OPORTUNIDADES (Item, Produto, Referencia, Colecao, Obsoleto, CodTer, Preco, Promocao, Outlet, UltimaColecao)
+                VALUES ('120001', '1200010001', '12000125AB', '25', 0, 'T1', 99.9, 0, 0, 1);
             """);
 
         var resultado = await c.Atualizacao.ExecutarAsync("ANA");
