@@ -33,6 +33,8 @@ public class ClienteTests
             (cliente!.CodCliWeb, cliente.Situacao, cliente.DocumentoNormalizado, cliente.UsuarioAlteracaoLocal));
         Assert.Equal(SituacaoSincronizacao.Novo, (await repo.ListarAsync(Rep010, "novo")).Single().Situacao);
         Assert.Empty(await repo.ListarAsync(Rep020));
+        Assert.Equal("NOVO CLIENTE", (await repo.ListarParaPedidoAsync(Rep010, "000124")).Single().RazaoSocial);
+        Assert.Empty(await repo.ListarParaPedidoAsync(Rep020, "000124"));
         Assert.Equal(2, (await repo.ListarAsync(Admin)).Count);
         Assert.True(await repo.ExistemPendenciasAsync());
 
