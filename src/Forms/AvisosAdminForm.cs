@@ -111,6 +111,7 @@ public sealed class AvisosAdminForm : BaseForm
         };
         _dgvAvisos.DefaultCellStyle = new DataGridViewCellStyle
         {
+            Font = Font, // Mono paints cells of a style without a font with a null font.
             SelectionBackColor = Color.FromArgb(226, 209, 177),
             SelectionForeColor = Color.FromArgb(32, 33, 36)
         };

@@ -142,6 +142,7 @@ public sealed class AvisosForm : BaseForm
         };
         _dgvAvisos.DefaultCellStyle = new DataGridViewCellStyle
         {
+            Font = Font, // Mono paints cells of a style without a font with a null font.
             BackColor = Color.White, ForeColor = Color.FromArgb(32, 33, 36),
             SelectionBackColor = Color.FromArgb(226, 209, 177), SelectionForeColor = Color.FromArgb(32, 33, 36)
         };
