@@ -503,7 +503,7 @@ public partial class PedidoForm : BaseForm
         SelecionarValor(cboTipoVenda, "01");
         SelecionarValor(cboTabela, "01");
         SelecionarValor(cboFormaPagamento, "BOLETO");
-        SelecionarValor(cboDesconto, 0M);
+        SelecionarValor(cboDesconto, 0);
         chkPedidoEspecial.Checked = false;
         chkBrinde.Checked = false;
         chkInclusao.Checked = false;
