@@ -482,9 +482,11 @@ public partial class PedidoForm : BaseForm
     {
         AjustarLarguraBotoesCliente();
         // Re-measured on resize and DPI change because the font scales and the text width changes
-        // with it.
+        // with it. Mono's WinForms has no DpiChanged event (its type fails to load), so that
+        // subscription sits in a local function that is compiled only when it is called.
         Resize += (_, _) => AjustarLarguraBotoesCliente();
-        DpiChanged += (_, _) => AjustarLarguraBotoesCliente();
+        if (Type.GetType("Mono.Runtime") is null) AssinarDpiChanged();
+        void AssinarDpiChanged() => DpiChanged += (_, _) => AjustarLarguraBotoesCliente();
     }
 
     private void AjustarLarguraBotoesCliente()
