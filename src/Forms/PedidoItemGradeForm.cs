@@ -97,7 +97,7 @@ public sealed class PedidoItemGradeForm : BaseForm
             Close();
         };
         // Right to left: CANCELAR ends up at the far right, SALVAR beside it, EXCLUIR ITEM after.
-        var botoes = new FlowLayoutPanel { Dock = DockStyle.Right, Width = 420, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(0, 6, 12, 0) };
+        var botoes = new FlowLayoutPanel { Dock = DockStyle.Right, Width = 460, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, Padding = new Padding(0, 6, 12, 0) };
         botoes.Controls.AddRange(new Control[] { btnCancelar, btnSalvar, btnExcluir });
         var rodape = new Panel { Dock = DockStyle.Bottom, Height = 52, BackColor = Color.White };
         rodape.Controls.Add(_lblTotal);
@@ -193,7 +193,8 @@ public sealed class PedidoItemGradeForm : BaseForm
         {
             if (e.RowIndex < 0 || _grid.Columns[e.ColumnIndex].Name != "colQuantidade" ||
                 _grid.Rows[e.RowIndex].Tag is not LinhaGrade linha) return;
-            var nova = _grid.Rows[e.RowIndex].Cells[e.ColumnIndex].Value is int valor ? valor : 0;
+            // Mono's grid may keep the typed text instead of parsing it to the column's int type.
+            var nova = int.TryParse(Convert.ToString(_grid.Rows[e.RowIndex].Cells[e.ColumnIndex].Value), out var valor) ? valor : 0;
             if (nova == linha.Quantidade) return;
             linha.Quantidade = nova;
             UltimaVariacaoLancada = linha.Variacao;
