@@ -75,7 +75,8 @@ internal static class Program
         var produtoSync = new ProdutoSyncService(new ProdutoWebRepository(sql), produtoLocal);
         var montagem = new PedidoItemMontagemService(produtoLocal);
         var arquivoNuvem = new PedidoArquivoNuvemService(() => anexosConfig.ObterChaveAsync());
-        var emailEnvio = new PedidoEmailEnvioService();
+        var emailEnvio = new PedidoEmailEnvioService(new PedidoEmailRepository(sql), new PedidoEmailDestinatariosService(clienteLocal, usuarioLocal),
+            new EmailService(), arquivoNuvem, pedidoLocal, clienteLocal, dadosLocal);
         var transmissao = new PedidoTransmissaoService(pedidoLocal,
             new PedidoTransmissaoLocalRepository(sqlite, pedidoLocal, pedidoItemLocal, linha, calculo), pedidoWeb, emailEnvio, protecao);
         var atualizacao = new AtualizacaoService(usuarioSync, clienteWeb, clienteLocal, usuarioLocal, dadosWeb, dadosLocal,

@@ -375,8 +375,8 @@ SELECT CodRepr
     /// </summary>
     private static void ValidarPedidoTransmitido(Models.Pedido pedido)
     {
-        if (pedido.Status is not (Models.StatusPedido.Aprovado
-                or Models.StatusPedido.Reprovado
+        if (pedido.Status is not (Models.StatusPedido.Transferido
+                or Models.StatusPedido.Importado
                 or Models.StatusPedido.Faturado)
             || !pedido.DataTransmissaoLocal.HasValue
             || string.IsNullOrWhiteSpace(pedido.NumPedWeb))

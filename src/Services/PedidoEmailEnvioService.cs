@@ -1,10 +1,247 @@
 using OFF.Models;
+using OFF.Repositories;
 
 namespace OFF.Services;
 
+/// <summary>
+/// The order e-mail after transmission: the order PDF is kept for the cloud upload, queued with the
+/// message in dbo.OFF_Email and sent through <see cref="EmailService"/>. A failed send is recorded
+/// in the queue (retried 15 minutes later) and never undoes the transmission.
+/// </summary>
 public sealed class PedidoEmailEnvioService
 {
-    public Task ProcessarAsync(PedidoTransmissao pedido, string numeroWeb, CancellationToken cancellationToken = default) => throw new NotImplementedException();
-    public Task<bool> ReenviarAsync(PedidoTransmissao pedido, string numeroWeb, CancellationToken cancellationToken = default) => throw new NotImplementedException();
-    public Task<PedidoEmailDestinatarios> ObterDestinatariosAsync(PedidoTransmissao pedido, CancellationToken cancellationToken = default) => throw new NotImplementedException();
+    private const string Pendente = "PENDENTE";
+    private readonly PedidoEmailRepository _emailRepository;
+    private readonly PedidoEmailDestinatariosService _destinatariosService;
+    private readonly EmailService _emailService;
+    private readonly PedidoArquivoNuvemService _arquivoNuvem;
+    private readonly PedidoLocalRepository _pedidoRepository;
+    private readonly ClienteLocalRepository _clienteRepository;
+    private readonly DadosAuxiliaresLocalRepository _dadosRepository;
+
+    public PedidoEmailEnvioService(
+        PedidoEmailRepository emailRepository,
+        PedidoEmailDestinatariosService destinatariosService,
+        EmailService emailService,
+        PedidoArquivoNuvemService arquivoNuvem,
+        PedidoLocalRepository pedidoRepository,
+        ClienteLocalRepository clienteRepository,
+        DadosAuxiliaresLocalRepository dadosRepository)
+    {
+        _emailRepository = emailRepository;
+        _destinatariosService = destinatariosService;
+        _emailService = emailService;
+        _arquivoNuvem = arquivoNuvem;
+        _pedidoRepository = pedidoRepository;
+        _clienteRepository = clienteRepository;
+        _dadosRepository = dadosRepository;
+    }
+
+    public Task<PedidoEmailDestinatarios> ObterDestinatariosAsync(
+        PedidoTransmissao pedido,
+        CancellationToken cancellationToken = default)
+        => _destinatariosService.ObterAsync(pedido, cancellationToken);
+
+    /// <summary>
+    /// Called once per transmitted order. The PDF goes to the pending cloud folder first; the
+    /// e-mail is then queued once per order and sent only while its entry is 'PENDENTE', so an
+    /// entry already sent or being processed elsewhere is left alone.
+    /// </summary>
+    public async Task ProcessarAsync(
+        PedidoTransmissao pedido,
+        string numeroWeb,
+        CancellationToken cancellationToken = default)
+    {
+        var (conteudo, envio, pdf) = await MontarAsync(pedido, numeroWeb, cancellationToken);
+        await _arquivoNuvem.GuardarAsync(numeroWeb, pdf, cancellationToken);
+
+        var fila = await _emailRepository.CriarOuObterAsync(conteudo, cancellationToken);
+        if (fila.Status != Pendente)
+            return;
+
+        var token = Guid.NewGuid();
+        await _emailRepository.RegistrarTentativaAsync(fila.Id, token, cancellationToken);
+        await EnviarAsync(fila.Id, token, conteudo, envio, cancellationToken);
+    }
+
+    /// <summary>
+    /// Rebuilds the message with the current recipients and claims the queue entry through
+    /// AtualizarConteudoAsync, which refuses while another attempt holds its lock. Returns false
+    /// when the SMTP send failed (the failure stays in the queue).
+    /// </summary>
+    public async Task<bool> ReenviarAsync(
+        PedidoTransmissao pedido,
+        string numeroWeb,
+        CancellationToken cancellationToken = default)
+    {
+        var (conteudo, envio, _) = await MontarAsync(pedido, numeroWeb, cancellationToken);
+        var fila = await _emailRepository.CriarOuObterAsync(conteudo, cancellationToken);
+
+        var token = Guid.NewGuid();
+        await _emailRepository.AtualizarConteudoAsync(fila.Id, token, conteudo, cancellationToken);
+        return await EnviarAsync(fila.Id, token, conteudo, envio, cancellationToken);
+    }
+
+    private async Task<bool> EnviarAsync(
+        long emailId,
+        Guid token,
+        PedidoEmailFilaConteudo conteudo,
+        EmailDestinatariosEnvio envio,
+        CancellationToken cancellationToken)
+    {
+        try
+        {
+            await _emailService.EnviarAsync(
+                envio,
+                conteudo.Assunto,
+                conteudo.CorpoHtml,
+                [new EmailAnexo(conteudo.NomeArquivo, conteudo.TipoConteudo, conteudo.Anexo)],
+                cancellationToken);
+        }
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
+        {
+            await _emailRepository.MarcarFalhaAsync(emailId, token, ex.Message, CancellationToken.None);
+            return false;
+        }
+
+        await _emailRepository.MarcarEnviadoAsync(emailId, token, CancellationToken.None);
+        return true;
+    }
+
+    private async Task<(PedidoEmailFilaConteudo Conteudo, EmailDestinatariosEnvio Envio, byte[] Pdf)> MontarAsync(
+        PedidoTransmissao pedido,
+        string numeroWeb,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(pedido);
+        var destinatarios = await _destinatariosService.ObterAsync(pedido, cancellationToken);
+        var envio = _emailService.PrepararDestinatarios(
+            destinatarios.EmailCliente,
+            destinatarios.EmailRepresentante,
+            destinatarios.Copias);
+        var relatorio = await MontarRelatorioAsync(pedido, cancellationToken);
+        var pdf = PedidoPdfService.GerarBytes(relatorio);
+
+        var conteudo = new PedidoEmailFilaConteudo(
+            pedido.PedidoUid,
+            numeroWeb,
+            destinatarios.EmailCliente,
+            destinatarios.EmailRepresentante,
+            envio.Para,
+            string.Join("; ", envio.Cc),
+            envio.ReplyTo ?? "",
+            "Garriren Conecta - Pedido " + numeroWeb,
+            $"<p>Segue em anexo o pedido {numeroWeb} de {relatorio.Pedido.RazaoSocialCliente}.</p><p>GARRIREN</p>",
+            envio.ModoTeste,
+            numeroWeb + ".pdf",
+            "application/pdf",
+            pdf);
+        return (conteudo, envio, pdf);
+    }
+
+    /// <summary>
+    /// The same report the order window prints, built from the transmitted lines: numbered after
+    /// sorting by brand, family and reference, with outlet lines summarised under "OUTLET".
+    /// </summary>
+    private async Task<PedidoRelatorio> MontarRelatorioAsync(
+        PedidoTransmissao pedido,
+        CancellationToken cancellationToken)
+    {
+        var pedidoLocal = await _pedidoRepository.ObterPorIdAsync(pedido.IdLocal, cancellationToken)
+            ?? throw new InvalidOperationException("O pedido não foi encontrado.");
+        var cliente = await _clienteRepository.ObterPorIdAsync(pedidoLocal.ClienteIdLocal, cancellationToken)
+            ?? throw new InvalidOperationException("O cliente do pedido não foi encontrado.");
+        var dados = await _dadosRepository.CarregarAsync(cancellationToken);
+        var representante = dados.Representantes.FirstOrDefault(r =>
+            string.Equals(r.Codigo, pedidoLocal.CodigoRepresentante, StringComparison.OrdinalIgnoreCase));
+
+        var linhas = pedido.Itens
+            .Select(item => new PedidoRelatorioItem(
+                "",
+                item.ReferenciaUtilizada,
+                item.ItemDigitado,
+                item.Colecao ?? "",
+                item.ItemDigitado[..2],
+                $"{ObterNomeFamilia(item.ItemDigitado[..2])} Folheado {item.ReferenciaUtilizada}",
+                ExibirMarca(item.Marca),
+                QuantidadePorBanho(item, "AU"),
+                QuantidadePorBanho(item, "AG"),
+                QuantidadePorBanho(item, "ME"),
+                QuantidadePorBanho(item, "RD"),
+                item.Quantidade,
+                item.PrecoUnitario,
+                item.ValorDesconto,
+                item.ValorIpi,
+                item.ValorTotal,
+                item.Outlet))
+            .OrderBy(item => ObterPrioridadeMarca(item.Marca))
+            .ThenBy(item => ObterPrioridadeFamilia(item.FamiliaCodigo))
+            .ThenBy(item => item.Referencia, StringComparer.OrdinalIgnoreCase)
+            .Select((item, indice) => item with { Numero = (indice + 1).ToString("D2") })
+            .ToList();
+
+        var resumo = linhas
+            .GroupBy(item => new { Marca = item.Outlet ? "OUTLET" : item.Marca, item.FamiliaCodigo })
+            .OrderBy(grupo => ObterPrioridadeMarca(grupo.Key.Marca))
+            .ThenBy(grupo => ObterPrioridadeFamilia(grupo.Key.FamiliaCodigo))
+            .Select(grupo => new PedidoRelatorioResumo(
+                grupo.Key.Marca,
+                ObterNomeFamilia(grupo.Key.FamiliaCodigo),
+                grupo.Select(item => item.ModeloCodigo).Distinct(StringComparer.OrdinalIgnoreCase).Count(),
+                grupo.Select(item => item.Referencia).Distinct(StringComparer.OrdinalIgnoreCase).Count(),
+                grupo.Sum(item => item.Quantidade)))
+            .ToList();
+
+        return new PedidoRelatorio
+        {
+            Pedido = pedidoLocal,
+            Cliente = cliente,
+            Representante = representante == null
+                ? pedidoLocal.CodigoRepresentante
+                : $"{representante.Codigo} - {representante.Razao}",
+            Itens = linhas,
+            ResumoFamilias = resumo
+        };
+    }
+
+    private static int QuantidadePorBanho(PedidoTransmissaoItem item, string banho) =>
+        item.Detalhes
+            .Where(d => string.Equals(d.Banho, banho, StringComparison.OrdinalIgnoreCase))
+            .Sum(d => d.Quantidade);
+
+    private static string ExibirMarca(string? codigo) => codigo?.Trim() switch
+    {
+        "000001" or "000002" or "000003" => "GARRIREN",
+        "000004" or "000005" or "000006" => "BELLA MELRIVIK",
+        _ => codigo?.Trim() ?? ""
+    };
+
+    private static string ObterNomeFamilia(string familia) => familia switch
+    {
+        "12" => "Anel",
+        "22" => "Brinco",
+        "32" => "Conjunto",
+        "42" => "Pingente",
+        "62" => "Corrente",
+        "82" => "Pulseira",
+        _ => familia
+    };
+
+    private static int ObterPrioridadeMarca(string? marca) => marca?.Trim().ToUpperInvariant() switch
+    {
+        "GARRIREN" => 0,
+        "BELLA MELRIVIK" => 1,
+        _ => 2
+    };
+
+    private static int ObterPrioridadeFamilia(string? familia) => familia?.Trim() switch
+    {
+        "12" => 0,
+        "22" => 1,
+        "32" => 2,
+        "42" => 3,
+        "62" => 4,
+        "82" => 5,
+        _ => 6
+    };
 }
