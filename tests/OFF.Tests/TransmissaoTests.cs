@@ -147,7 +147,7 @@ public class TransmissaoTests
         await c.Transmissao.ExecutarAsync(c.Sessao);
         var fila = new PedidoEmailRepository(c.Web);
         var id = Convert.ToInt64(await WebAsync(c.Web, "SELECT Id FROM dbo.OFF_Email;"));
-        var conteudo = new PedidoEmailFilaConteudo(Guid.Parse((string)(await WebAsync(c.Web, "SELECT PedidoUid FROM dbo.OFF_Pedido;"))!),
+        var conteudo = new PedidoEmailFilaConteudo(Guid.Parse(Convert.ToString(await WebAsync(c.Web, "SELECT PedidoUid FROM dbo.OFF_Pedido;"))!),
             "000000000001", null, null, "a@b.example", "", "", "Assunto", "<p/>", false, "x.pdf", "application/pdf", [1, 2]);
 
         Assert.Equal(new PedidoEmailFila(id, "PENDENTE"), await fila.CriarOuObterAsync(conteudo));
