@@ -32,8 +32,8 @@ public sealed class PendenciasForm : BaseForm
         _dgvClientes.ReadOnly = true; _dgvClientes.AllowUserToAddRows = false; _dgvClientes.AllowUserToDeleteRows = false; _dgvClientes.RowHeadersVisible = false;
         _dgvClientes.SelectionMode = DataGridViewSelectionMode.FullRowSelect; _dgvClientes.BackgroundColor = Color.White;
         _dgvClientes.Columns.Add("Situacao", "Situação"); _dgvClientes.Columns.Add("Codigo", "Código");
-        _dgvClientes.Columns.Add("Razao", "Razão social"); _dgvClientes.Columns.Add("Cidade", "Município");
-        _dgvClientes.Columns[0].Width = 80; _dgvClientes.Columns[1].Width = 70; _dgvClientes.Columns[2].Width = 280; _dgvClientes.Columns[3].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
+        _dgvClientes.Columns.Add("Razao", "Razão social"); _dgvClientes.Columns.Add("UF", "UF");
+        _dgvClientes.Columns[0].Width = 80; _dgvClientes.Columns[1].Width = 70; _dgvClientes.Columns[2].Width = 360; _dgvClientes.Columns[3].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
         var transmitir = CriarBotao(atualizar ? "TRANSMITIR E ATUALIZAR" : "TRANSMITIR E SAIR", 26, 342, 200, Color.FromArgb(196, 160, 100), Color.FromArgb(32, 33, 36));
         var terceira = CriarBotao(atualizar ? "DESCARTAR E ATUALIZAR" : "SAIR SEM TRANSMITIR", 236, 342, 200, Color.FromArgb(86, 88, 92), Color.White);
         var retornar = CriarBotao("RETORNAR", 446, 342, 168, Color.FromArgb(37, 39, 42), Color.White);
@@ -57,7 +57,7 @@ public sealed class PendenciasForm : BaseForm
             var pendentes = await new ClienteLocalRepository(new SqliteConnectionFactory()).ListarPendentesAsync();
             foreach (var cliente in pendentes)
                 _dgvClientes.Rows.Add(cliente.Situacao == SituacaoSincronizacao.Novo ? "NOVO" : "ALTERADO",
-                    cliente.CodCliWeb, cliente.RazaoSocial, $"{cliente.Municipio} - {cliente.Estado}");
+                    cliente.CodCliWeb, cliente.RazaoSocial, cliente.Estado);
         }
         catch (Exception ex)
         {
