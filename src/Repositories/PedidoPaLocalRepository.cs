@@ -50,5 +50,10 @@ DELETE FROM OFF_ItemPed_PA WHERE PedidoId=$id;"; q.Parameters.AddWithValue("$rep
  /// another representative returns null.
  /// </summary>
  public async Task<byte[]?> LerPdfAsync(PedidoPa p, SessaoUsuario sessao){ if(!sessao.PodeGerenciarPedidos || (!sessao.PerfilAdministrador && p.Representante!=sessao.CodRepr)) throw new UnauthorizedAccessException(); using var c=factory.CriarConexao(); await c.OpenAsync(); using var q=c.CreateCommand(); q.CommandText="SELECT Pdf FROM OFF_Pedido_PA WHERE Id=$id AND Representante=$rep"; q.Parameters.AddWithValue("$id",p.Id);q.Parameters.AddWithValue("$rep",p.Representante); return await q.ExecuteScalarAsync() as byte[]; }
- public static PedidoResumo MontarResumo(PedidoPa pedido) => throw new NotImplementedException(); // TEMPORARY
+ /// <summary>
+ /// One main-grid row for an auxiliary order: its displayed number, the client and city, the creation
+ /// date and the total, which carries no discount and no IPI. N, D and T show as Rascunho, Digitado
+ /// and Transferido, like the normal orders' codes.
+ /// </summary>
+ public static PedidoResumo MontarResumo(PedidoPa pedido)=>new(){ Auxiliar=pedido, NumeroLocalArmazenado=pedido.Numero, NumeroWeb=pedido.NumeroWeb?.ToString()??"", CodigoCliente=pedido.Cliente.CodCliWeb, RazaoSocial=pedido.ClienteNome, CodigoRepresentante=pedido.Representante, Cidade=pedido.Cidade, Estado=pedido.Cliente.Estado, DataPedido=pedido.CriadoEm, TotalSemIpi=pedido.Total, TotalComIpi=pedido.Total, Status=pedido.Status switch{"D"=>StatusPedido.Digitado,"T"=>StatusPedido.Transferido,_=>StatusPedido.Rascunho} };
 }
