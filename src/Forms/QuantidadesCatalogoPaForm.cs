@@ -65,6 +65,9 @@ public sealed class QuantidadesCatalogoPaForm : BaseForm
                 Value = atual,
                 AccessibleName = "Quantidade " + codigo
             };
+            // Mono takes the first keystroke over an unchanged "0" as the program's own edit and then
+            // drops the typed quantity; changing the text once here avoids it.
+            if (atual == 0) { campo.Value = 1; campo.Value = 0; }
             _campos.Add(codigo, campo);
             grade.Controls.Add(campo, 1, linha++);
         }
