@@ -142,6 +142,7 @@ public sealed class AvisosForm : BaseForm
         };
         _dgvAvisos.DefaultCellStyle = new DataGridViewCellStyle
         {
+            Font = Font, // Mono paints cells of a style without a font with a null font.
             BackColor = Color.White, ForeColor = Color.FromArgb(32, 33, 36),
             SelectionBackColor = Color.FromArgb(226, 209, 177), SelectionForeColor = Color.FromArgb(32, 33, 36)
         };
@@ -435,7 +436,11 @@ internal static partial class AvisoTextoFormatado
                 var estilos = (origem.SelectionFont?.Style ?? FontStyle.Regular) & Estilos;
                 if (estilos == FontStyle.Regular)
                     continue;
-                copia.Select(indice, 1);
+                // One run per style: Mono's RTF reader drops one-character runs.
+                var fim = indice + 1;
+                for (; fim < origem.TextLength; fim++) { origem.Select(fim, 1); if (((origem.SelectionFont?.Style ?? FontStyle.Regular) & Estilos) != estilos) break; }
+                copia.Select(indice, fim - indice);
+                indice = fim - 1;
                 // Disposing the temporary font right after assigning it relies on the box keeping
                 // its own formatting rather than holding on to the Font object.
                 using var estiloFonte = new Font(fonte, estilos);
