@@ -356,11 +356,13 @@ public partial class PedidoForm : BaseForm
                 _pedido.TratativaFinanceira,
                 _contextoAcesso);
             // The service may split the order; one generated order shows a single number,
-            // otherwise the count and every local number are listed.
+            // otherwise the count and every local number are listed. NumerosLocais only pads the
+            // ids, so each order's own local number is read back.
+            var numeros = await Task.WhenAll(resultadoFinalizacao.PedidosGerados.Select(async id => (await _pedidoRepository!.ObterPorIdAsync(id))!.NumeroLocal));
             MessageBox.Show(
                 resultadoFinalizacao.PedidosGerados.Count == 1
-                    ? $"Pedido {resultadoFinalizacao.NumerosLocais[0]} finalizado com sucesso."
-                    : $"O pedido foi dividido e finalizado em {resultadoFinalizacao.PedidosGerados.Count:N0} pedidos:\n\n{string.Join("\n", resultadoFinalizacao.NumerosLocais)}",
+                    ? $"Pedido {numeros[0]} finalizado com sucesso."
+                    : $"O pedido foi dividido e finalizado em {resultadoFinalizacao.PedidosGerados.Count:N0} pedidos:\n\n{string.Join("\n", numeros)}",
                 "Garriren Conecta",
                 MessageBoxButtons.OK,
                 MessageBoxIcon.Information);
