@@ -139,13 +139,13 @@ public sealed class PedidoPaForm : BaseForm
     }
 
     /// <summary>
-    /// The order's own code is kept in the list even when the local lists no longer have it, so the
-    /// combo shows what the order holds.
+    /// The order's own code and description stand in the list in place of the local entry, so the combo
+    /// shows what the order holds (a linked order carries the normal order's wording).
     /// </summary>
     private static List<OpcaoCadastro> Opcoes(IEnumerable<OpcaoCadastro> lista, string codigo, string descricao)
     {
-        var opcoes = lista.ToList();
-        if (codigo.Length > 0 && opcoes.All(o => o.Codigo != codigo)) opcoes.Insert(0, new(codigo, descricao));
+        var opcoes = lista.Where(o => o.Codigo != codigo).ToList();
+        if (codigo.Length > 0) opcoes.Insert(0, new(codigo, descricao));
         return opcoes;
     }
 
