@@ -21,8 +21,8 @@ public sealed class InstalacaoConfigService
     }
 
     /// <summary>
-    /// Local number: representative code (3 digits), date (yyMMdd) and the sequence's last three
-    /// digits, 12 characters like the numbers of orders without identity.
+    /// Local number: month (yyMM), representative code (3 digits) and the sequence (8 digits), the
+    /// shape whose last 8 digits a linked auxiliary order replaces by "PA" and 6 digits.
     /// </summary>
     public PedidoIdentidade GerarIdentidade(string? codRepr, DateTime data)
     {
@@ -32,9 +32,8 @@ public sealed class InstalacaoConfigService
             dados.Sequencia++;
             Gravar(dados);
             var repr = new string((codRepr ?? "").Where(char.IsDigit).ToArray()).PadLeft(3, '0');
-            repr = repr.Substring(repr.Length - 3);
             return new PedidoIdentidade(Guid.NewGuid(), dados.InstalacaoUid, Environment.MachineName, dados.Sequencia,
-                $"{repr}{data:yyMMdd}{dados.Sequencia % 1000:D3}");
+                $"{data:yyMM}{repr.Substring(repr.Length - 3)}{dados.Sequencia:D8}");
         }
     }
 
