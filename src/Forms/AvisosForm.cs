@@ -471,7 +471,7 @@ internal static partial class AvisoTextoFormatado
             return;
         // UseShellExecute lets the system open the address with its default handler. LinkPermitido
         // has already restricted it to web addresses.
-        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(e.LinkText!) { UseShellExecute = true }); }
+        try { System.Diagnostics.Process.Start(ArquivoExterno.Abrir(e.LinkText!)); }
         catch (Exception ex) { MessageBox.Show("Não foi possível abrir o navegador.\n\n" + ex.Message, "Garriren Conecta", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
     }
 }

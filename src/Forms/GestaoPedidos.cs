@@ -147,7 +147,7 @@ public sealed class GestaoPedidosForm : BaseForm
             foreach(DataRow r in pdf.Rows)r["Data"]=GestaoLocalRepository.DataValida(Convert.ToString(r["Data"])??"")?.ToString("dd/MM/yyyy")??"";
             RelatorioConsultaPdfService.Gerar(pdf,TipoRelatorioLocal.Pedidos,Titulo,_filtros+" | "+_atualizacao+" | Pedidos locais; inclui rascunhos e cancelados identificados pelo status.",caminho);
             // UseShellExecute opens the file with the PDF viewer registered in Windows.
-            if(visualizar)System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(caminho){UseShellExecute=true});
+            if(visualizar)System.Diagnostics.Process.Start(ArquivoExterno.Abrir(caminho));
             else MessageBox.Show(this,"PDF salvo.",Text);
         }catch(Exception ex){MessageBox.Show(this,ex.Message,Text);}
     }

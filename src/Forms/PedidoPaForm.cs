@@ -312,7 +312,7 @@ public sealed class PedidoPaForm : BaseForm
     /// <summary>Opens a file with the viewer the system has registered for it.</summary>
     private void Abrir(Func<string> arquivo)
     {
-        try { Process.Start(new ProcessStartInfo(arquivo()) { UseShellExecute = true }); }
+        try { Process.Start(ArquivoExterno.Abrir(arquivo())); }
         catch (Exception ex) { MessageBox.Show(this, "Não foi possível abrir o PDF.\n\n" + ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning); }
     }
 }

@@ -168,7 +168,7 @@ public sealed class PedidosPaForm : BaseForm
         var pdf = await Web().BaixarAsync(_sessao, numero);
         var caminho = Path.Combine(Path.GetTempPath(), $"Garriren-Auxiliar-{numero}-{Guid.NewGuid():N}.pdf");
         File.WriteAllBytes(caminho, pdf);
-        Process.Start(new ProcessStartInfo(caminho) { UseShellExecute = true });
+        Process.Start(ArquivoExterno.Abrir(caminho));
     }
 
     private async Task ConcluirAsync()

@@ -101,7 +101,7 @@ public sealed class RelatorioLocalForm : BaseForm
             // DefaultView.ToTable keeps the sort the user set by clicking the grid headers.
             RelatorioConsultaPdfService.Gerar(_visiveis.DefaultView.ToTable(), _tipo, Titulo, _filtrosAplicados, caminho, _opcoesPdf);
             // Shell execute opens the PDF in the user's default viewer.
-            if (visualizar) Process.Start(new ProcessStartInfo(caminho) { UseShellExecute = true });
+            if (visualizar) Process.Start(ArquivoExterno.Abrir(caminho));
             else MessageBox.Show(this, "PDF salvo com sucesso.", Text); }
         catch (Exception ex) { MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); }
     }

@@ -132,7 +132,7 @@ public static class PedidoPdfService
 
     public static void Abrir(string caminho)
     {
-        System.Diagnostics.Process.Start(new ProcessStartInfo(caminho) { UseShellExecute = true });
+        System.Diagnostics.Process.Start(ArquivoExterno.Abrir(caminho));
     }
 
     private static IReadOnlyList<IReadOnlyList<PedidoRelatorioItem>> Paginar(
