@@ -501,7 +501,7 @@ public partial class PedidoForm : BaseForm
         return decimal.Round(valor, 2, MidpointRounding.AwayFromZero);
     }
 
-    private static string ExibirMarca(string? codigo)
+    internal static string ExibirMarca(string? codigo)
     {
         // Unlisted codes are shown trimmed as they are, and null as an empty string.
         return codigo?.Trim() switch
@@ -512,7 +512,7 @@ public partial class PedidoForm : BaseForm
         };
     }
 
-    private static string ObterNomeFamilia(string? familia)
+    internal static string ObterNomeFamilia(string? familia)
     {
         return familia switch
         {
@@ -526,7 +526,7 @@ public partial class PedidoForm : BaseForm
         };
     }
 
-    private static int ObterPrioridadeMarca(string? marca)
+    internal static int ObterPrioridadeMarca(string? marca)
     {
         // Brands are compared trimmed and in upper case; anything unlisted sorts last.
         return marca?.Trim().ToUpperInvariant() switch
@@ -537,7 +537,7 @@ public partial class PedidoForm : BaseForm
         };
     }
 
-    private static int ObterPrioridadeFamilia(string? familia)
+    internal static int ObterPrioridadeFamilia(string? familia)
     {
         return familia?.Trim() switch
         {

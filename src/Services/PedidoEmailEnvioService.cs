@@ -162,8 +162,8 @@ public sealed class PedidoEmailEnvioService
                 item.ItemDigitado,
                 item.Colecao ?? "",
                 item.ItemDigitado[..2],
-                $"{ObterNomeFamilia(item.ItemDigitado[..2])} Folheado {item.ReferenciaUtilizada}",
-                ExibirMarca(item.Marca),
+                $"{Forms.PedidoForm.ObterNomeFamilia(item.ItemDigitado[..2])} Folheado {item.ReferenciaUtilizada}",
+                Forms.PedidoForm.ExibirMarca(item.Marca),
                 QuantidadePorBanho(item, "AU"),
                 QuantidadePorBanho(item, "AG"),
                 QuantidadePorBanho(item, "ME"),
@@ -174,19 +174,19 @@ public sealed class PedidoEmailEnvioService
                 item.ValorIpi,
                 item.ValorTotal,
                 item.Outlet))
-            .OrderBy(item => ObterPrioridadeMarca(item.Marca))
-            .ThenBy(item => ObterPrioridadeFamilia(item.FamiliaCodigo))
+            .OrderBy(item => Forms.PedidoForm.ObterPrioridadeMarca(item.Marca))
+            .ThenBy(item => Forms.PedidoForm.ObterPrioridadeFamilia(item.FamiliaCodigo))
             .ThenBy(item => item.Referencia, StringComparer.OrdinalIgnoreCase)
             .Select((item, indice) => item with { Numero = (indice + 1).ToString("D2") })
             .ToList();
 
         var resumo = linhas
             .GroupBy(item => new { Marca = item.Outlet ? "OUTLET" : item.Marca, item.FamiliaCodigo })
-            .OrderBy(grupo => ObterPrioridadeMarca(grupo.Key.Marca))
-            .ThenBy(grupo => ObterPrioridadeFamilia(grupo.Key.FamiliaCodigo))
+            .OrderBy(grupo => Forms.PedidoForm.ObterPrioridadeMarca(grupo.Key.Marca))
+            .ThenBy(grupo => Forms.PedidoForm.ObterPrioridadeFamilia(grupo.Key.FamiliaCodigo))
             .Select(grupo => new PedidoRelatorioResumo(
                 grupo.Key.Marca,
-                ObterNomeFamilia(grupo.Key.FamiliaCodigo),
+                Forms.PedidoForm.ObterNomeFamilia(grupo.Key.FamiliaCodigo),
                 grupo.Select(item => item.ModeloCodigo).Distinct(StringComparer.OrdinalIgnoreCase).Count(),
                 grupo.Select(item => item.Referencia).Distinct(StringComparer.OrdinalIgnoreCase).Count(),
                 grupo.Sum(item => item.Quantidade)))
@@ -208,40 +208,4 @@ public sealed class PedidoEmailEnvioService
         item.Detalhes
             .Where(d => string.Equals(d.Banho, banho, StringComparison.OrdinalIgnoreCase))
             .Sum(d => d.Quantidade);
-
-    private static string ExibirMarca(string? codigo) => codigo?.Trim() switch
-    {
-        "000001" or "000002" or "000003" => "GARRIREN",
-        "000004" or "000005" or "000006" => "BELLA MELRIVIK",
-        _ => codigo?.Trim() ?? ""
-    };
-
-    private static string ObterNomeFamilia(string familia) => familia switch
-    {
-        "12" => "Anel",
-        "22" => "Brinco",
-        "32" => "Conjunto",
-        "42" => "Pingente",
-        "62" => "Corrente",
-        "82" => "Pulseira",
-        _ => familia
-    };
-
-    private static int ObterPrioridadeMarca(string? marca) => marca?.Trim().ToUpperInvariant() switch
-    {
-        "GARRIREN" => 0,
-        "BELLA MELRIVIK" => 1,
-        _ => 2
-    };
-
-    private static int ObterPrioridadeFamilia(string? familia) => familia?.Trim() switch
-    {
-        "12" => 0,
-        "22" => 1,
-        "32" => 2,
-        "42" => 3,
-        "62" => 4,
-        "82" => 5,
-        _ => 6
-    };
 }
