@@ -138,7 +138,6 @@ public class MainFormTests
     [Fact]
     public async Task Relatorio_de_pedidos_em_pdf()
     {
-        PdfSharp.Fonts.GlobalFontSettings.FontResolver ??= new FonteSistemaResolver();
         var banco = TestEnv.NovoBancoLocal();
         Pedido(banco, "T", 0, razao: "AÇÚCAR & CIA");
         var dados = await new GestaoLocalRepository(banco).PedidosAsync(Rep, new FiltroGestao(DateTime.Today, DateTime.Today, "", "", "", 0));

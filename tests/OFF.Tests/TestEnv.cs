@@ -15,6 +15,8 @@ internal static class TestEnv
     {
         Environment.SetEnvironmentVariable("OFF_DIR", Path.Combine(Raiz, "app"));
         Environment.SetEnvironmentVariable("OFF_SQLSERVER_DIR", Path.Combine(Raiz, "sqlserver"));
+        // As Program.Main does: PDFs are written with the system's fonts.
+        PdfSharp.Fonts.GlobalFontSettings.FontResolver = new Services.FonteSistemaResolver();
     }
 
     /// <summary>A fresh local database file at the current schema version.</summary>

@@ -20,7 +20,6 @@ public class TransmissaoTests
     /// <summary>A new local client and one finalized order of it, made through the program's classes.</summary>
     static async Task<Cenario> MontarAsync(int perfil = 3, string webAtivo = "S")
     {
-        PdfSharp.Fonts.GlobalFontSettings.FontResolver ??= new FonteSistemaResolver();
         var local = TestEnv.NovoBancoLocal();
         var web = new SqlConnectionFactory(TestEnv.NovoBancoWeb());
         await WebAsync(web, $"INSERT INTO dbo.Web_Versao (ativo, ultima_sincronizacao) VALUES ('{webAtivo}', GETDATE());");
