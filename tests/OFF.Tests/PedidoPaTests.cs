@@ -47,27 +47,6 @@ public class PedidoPaTests
         return await comando.ExecuteScalarAsync();
     }
 
-    /// <summary>Starts the SMTP stand-in on a free port and points the e-mail settings at it.</summary>
-    static Process IniciarSmtp(string pasta)
-    {
-        var ouvinte = new TcpListener(IPAddress.Loopback, 0);
-        ouvinte.Start();
-        var porta = ((IPEndPoint)ouvinte.LocalEndpoint).Port;
-        ouvinte.Stop();
-        new EmailConfigService().Salvar(new EmailConfig { SmtpServidor = "127.0.0.1", SmtpPorta = porta, SmtpSsl = false, SmtpUsuario = "u", SmtpSenha = "s", EmitenteNome = "Garriren", EmitenteEmail = "pedidos@garriren.example" });
-        var raiz = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(raiz, "stubs", "smtp", "server.py"))) raiz = Path.GetDirectoryName(raiz)!;
-        var inicio = new ProcessStartInfo("python3", $"\"{Path.Combine(raiz, "stubs", "smtp", "server.py")}\" {porta}") { UseShellExecute = false };
-        inicio.EnvironmentVariables["OFF_SMTP_DIR"] = pasta;
-        var processo = Process.Start(inicio)!;
-        for (var i = 0; i < 100; i++)
-        {
-            try { using var teste = new TcpClient("127.0.0.1", porta); break; }
-            catch (SocketException) { Thread.Sleep(100); }
-        }
-        return processo;
-    }
-
     [Fact]
     public async Task Salva_finaliza_e_transmite_com_pdf_e_email()
     {
@@ -78,7 +57,7 @@ public class PedidoPaTests
         p.Status = "D";
         await local.SalvarAsync(p, Ana);
         var pasta = Path.Combine(TestEnv.Raiz, "smtp-pa-" + Guid.NewGuid().ToString("N"));
-        using var smtp = IniciarSmtp(pasta);
+        using var smtp = TestEnv.IniciarSmtp(pasta);
         try { await servico.TransmitirAsync(p, Ana); }
         finally { smtp.Kill(); }
 

@@ -1,3 +1,7 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using OFF.Configuration;
 using System.Runtime.CompilerServices;
 
 namespace OFF.Tests;
@@ -33,4 +37,26 @@ internal static class TestEnv
     {
         Servidor = "localhost", Banco = "web" + Guid.NewGuid().ToString("N"), Usuario = "off", Senha = "off"
     };
+
+    /// <summary>Starts the SMTP stand-in on a free port and points the e-mail settings at it.</summary>
+    public static Process IniciarSmtp(string pasta, bool ligado = true)
+    {
+        var ouvinte = new TcpListener(IPAddress.Loopback, 0);
+        ouvinte.Start();
+        var porta = ((IPEndPoint)ouvinte.LocalEndpoint).Port;
+        ouvinte.Stop();
+        new EmailConfigService().Salvar(new EmailConfig { SmtpServidor = "127.0.0.1", SmtpPorta = porta, SmtpSsl = false, SmtpUsuario = "u", SmtpSenha = "s", EmitenteNome = "Garriren", EmitenteEmail = "pedidos@garriren.example" });
+        if (!ligado) return null!;
+        var raiz = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(raiz, "stubs", "smtp", "server.py"))) raiz = Path.GetDirectoryName(raiz)!;
+        var inicio = new ProcessStartInfo("python3", $"\"{Path.Combine(raiz, "stubs", "smtp", "server.py")}\" {porta}") { UseShellExecute = false };
+        inicio.EnvironmentVariables["OFF_SMTP_DIR"] = pasta;
+        var processo = Process.Start(inicio)!;
+        for (var i = 0; i < 100; i++)
+        {
+            try { using var teste = new TcpClient("127.0.0.1", porta); return processo; }
+            catch (SocketException) { Thread.Sleep(100); }
+        }
+        return processo;
+    }
 }

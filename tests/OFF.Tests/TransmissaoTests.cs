@@ -68,34 +68,12 @@ public class TransmissaoTests
         return await comando.ExecuteScalarAsync();
     }
 
-    /// <summary>Starts the SMTP stand-in on a free port and points the e-mail settings at it.</summary>
-    static Process IniciarSmtp(string pasta, bool ligado = true)
-    {
-        var ouvinte = new TcpListener(IPAddress.Loopback, 0);
-        ouvinte.Start();
-        var porta = ((IPEndPoint)ouvinte.LocalEndpoint).Port;
-        ouvinte.Stop();
-        new EmailConfigService().Salvar(new EmailConfig { SmtpServidor = "127.0.0.1", SmtpPorta = porta, SmtpSsl = false, SmtpUsuario = "u", SmtpSenha = "s", EmitenteNome = "Garriren", EmitenteEmail = "pedidos@garriren.example" });
-        if (!ligado) return null!;
-        var raiz = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(raiz, "stubs", "smtp", "server.py"))) raiz = Path.GetDirectoryName(raiz)!;
-        var inicio = new ProcessStartInfo("python3", $"\"{Path.Combine(raiz, "stubs", "smtp", "server.py")}\" {porta}") { UseShellExecute = false };
-        inicio.EnvironmentVariables["OFF_SMTP_DIR"] = pasta;
-        var processo = Process.Start(inicio)!;
-        for (var i = 0; i < 100; i++)
-        {
-            try { using var teste = new TcpClient("127.0.0.1", porta); return processo; }
-            catch (SocketException) { Thread.Sleep(100); }
-        }
-        return processo;
-    }
-
     [Fact]
     public async Task Transmite_cliente_novo_e_pedido_com_email_e_pdf()
     {
         var c = await MontarAsync();
         var pasta = Path.Combine(TestEnv.Raiz, "smtp-" + Guid.NewGuid().ToString("N"));
-        using var smtp = IniciarSmtp(pasta);
+        using var smtp = TestEnv.IniciarSmtp(pasta);
         try
         {
             Assert.Equal(1, (await c.Descarregamento.ExecutarAsync()).ClientesTransmitidos);
@@ -121,7 +99,7 @@ public class TransmissaoTests
         var c = await MontarAsync();
         await c.Descarregamento.ExecutarAsync();
         var pasta = Path.Combine(TestEnv.Raiz, "smtp-" + Guid.NewGuid().ToString("N"));
-        IniciarSmtp(pasta, ligado: false);
+        TestEnv.IniciarSmtp(pasta, ligado: false);
         Assert.Equal(1, (await c.Transmissao.ExecutarAsync(c.Sessao)).PedidosTransmitidos);
 
         Assert.Equal(StatusPedido.Transferido, (await c.Pedidos.ObterPorIdAsync(c.PedidoId))!.Status);
@@ -130,7 +108,7 @@ public class TransmissaoTests
         var proxima = Convert.ToDateTime(await WebAsync(c.Web, "SELECT ProximaTentativa FROM dbo.OFF_Email;"));
         Assert.InRange((proxima - DateTime.Now).TotalMinutes, 14, 16);
 
-        using var smtp = IniciarSmtp(pasta);
+        using var smtp = TestEnv.IniciarSmtp(pasta);
         try { Assert.True(await c.Transmissao.ReenviarEmailAsync(c.PedidoId, "000000000001")); }
         finally { smtp.Kill(); }
         Assert.Equal(("ENVIADO", 2L), ((string)(await WebAsync(c.Web, "SELECT Status FROM dbo.OFF_Email;"))!,
@@ -143,7 +121,7 @@ public class TransmissaoTests
     {
         var c = await MontarAsync();
         await c.Descarregamento.ExecutarAsync();
-        IniciarSmtp(Path.Combine(TestEnv.Raiz, "nenhum"), ligado: false);
+        TestEnv.IniciarSmtp(Path.Combine(TestEnv.Raiz, "nenhum"), ligado: false);
         await c.Transmissao.ExecutarAsync(c.Sessao);
         var fila = new PedidoEmailRepository(c.Web);
         var id = Convert.ToInt64(await WebAsync(c.Web, "SELECT Id FROM dbo.OFF_Email;"));
