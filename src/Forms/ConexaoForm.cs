@@ -61,7 +61,7 @@ public class ConexaoForm : BaseForm
         Configurar(btnCancelar, panel, "CANCELAR", 340, 342, 140, Color.FromArgb(86, 88, 92), Color.White);
     }
 
-    static void Configurar(Button botao, Control painel, string texto, int x, int y, int largura, Color fundo, Color textoCor)
+    internal static void Configurar(Button botao, Control painel, string texto, int x, int y, int largura, Color fundo, Color textoCor)
     {
         painel.Controls.Add(botao); botao.Text = texto; botao.Location = new(x, y); botao.Size = new(largura, 36); botao.BackColor = fundo; botao.ForeColor = textoCor; botao.FlatStyle = FlatStyle.Flat; botao.FlatAppearance.BorderSize = 0; botao.Font = new("Segoe UI", 9F, FontStyle.Bold);
     }

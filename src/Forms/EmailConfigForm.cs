@@ -38,17 +38,13 @@ public sealed class EmailConfigForm : BaseForm
         _numPorta.Width = 100;
         _chkSsl.Location = new(160, 332); _chkSsl.Size = new(300, 24); _chkModoTeste.Location = new(160, 360); _chkModoTeste.Size = new(320, 24);
         panel.Controls.Add(_chkSsl); panel.Controls.Add(_chkModoTeste);
-        Configurar(_btnSalvar, panel, "SALVAR", 160, 402, 150, Color.FromArgb(196, 160, 100), Color.FromArgb(32, 33, 36));
-        Configurar(_btnCancelar, panel, "CANCELAR", 330, 402, 150, Color.FromArgb(86, 88, 92), Color.White);
+        ConexaoForm.Configurar(_btnSalvar, panel, "SALVAR", 160, 402, 150, Color.FromArgb(196, 160, 100), Color.FromArgb(32, 33, 36));
+        ConexaoForm.Configurar(_btnCancelar, panel, "CANCELAR", 330, 402, 150, Color.FromArgb(86, 88, 92), Color.White);
         AcceptButton = _btnSalvar; CancelButton = _btnCancelar;
         _btnSalvar.Click += BtnSalvar_Click;
         CarregarConfig();
     }
 
-    static void Configurar(Button botao, Control painel, string texto, int x, int y, int largura, Color fundo, Color textoCor)
-    {
-        painel.Controls.Add(botao); botao.Text = texto; botao.Location = new(x, y); botao.Size = new(largura, 36); botao.BackColor = fundo; botao.ForeColor = textoCor; botao.FlatStyle = FlatStyle.Flat; botao.FlatAppearance.BorderSize = 0; botao.Font = new("Segoe UI", 9F, FontStyle.Bold);
-    }
 
     /// <summary>
     /// A missing file shows the defaults; a read failure only warns and leaves the dialog usable.

@@ -40,12 +40,12 @@ public sealed class ObservacaoPedidoForm : BaseForm
             FlowDirection = FlowDirection.RightToLeft,
             Padding = new Padding(8, 6, 12, 6)
         };
-        var btnFechar = CriarBotao(editavel ? "CANCELAR" : "FECHAR", 120, Color.FromArgb(37, 39, 42), Color.White);
+        var btnFechar = PedidoItemGradeForm.CriarBotao(editavel ? "CANCELAR" : "FECHAR", 120, Color.FromArgb(37, 39, 42), Color.White);
         btnFechar.DialogResult = DialogResult.Cancel;
         botoes.Controls.Add(btnFechar);
         if (editavel)
         {
-            var btnOk = CriarBotao("OK", 120, Color.FromArgb(196, 160, 100), Color.FromArgb(32, 33, 36));
+            var btnOk = PedidoItemGradeForm.CriarBotao("OK", 120, Color.FromArgb(196, 160, 100), Color.FromArgb(32, 33, 36));
             btnOk.Click += (_, _) =>
             {
                 Observacao = _txtObservacao.Text;
@@ -64,16 +64,4 @@ public sealed class ObservacaoPedidoForm : BaseForm
             _txtObservacao.SelectionStart = _txtObservacao.TextLength;
         };
     }
-
-    private static Button CriarBotao(string texto, int largura, Color fundo, Color frente) => new()
-    {
-        Size = new Size(largura, 36),
-        Text = texto,
-        BackColor = fundo,
-        ForeColor = frente,
-        FlatStyle = FlatStyle.Flat,
-        Font = new Font("Segoe UI", 9F, FontStyle.Bold),
-        UseVisualStyleBackColor = false,
-        Margin = new Padding(5)
-    };
 }

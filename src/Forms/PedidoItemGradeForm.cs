@@ -260,7 +260,7 @@ public sealed class PedidoItemGradeForm : BaseForm
         DefaultCellStyle = new DataGridViewCellStyle { Format = formato ?? "" }
     };
 
-    private static Button CriarBotao(string texto, int largura, Color fundo, Color frente) => new()
+    internal static Button CriarBotao(string texto, int largura, Color fundo, Color frente) => new()
     {
         Size = new Size(largura, 36),
         Text = texto,
