@@ -27,8 +27,8 @@ public sealed partial class AvisoEdicaoForm
             destino = new DestinoAviso(aviso.CodRepr!.Trim(), aviso.CodRepr.Trim());
             _cboDestino.DataSource = destinos.Append(destino).ToList();
         }
-        _cboDestino.SelectedItem = destino;
-        _cboPrioridade.SelectedValue = aviso.Prioridade;
+        // A bound combo selects its first item when the form loads, so both selections are applied on Shown.
+        Shown += (_, _) => { _cboDestino.SelectedItem = destino; _cboPrioridade.SelectedValue = aviso.Prioridade; };
         _dtpInicio.Value = aviso.DataInicio;
         // The value is set before Checked, since giving the picker a value may tick its box.
         _dtpFim.Value = aviso.DataFim ?? aviso.DataInicio;

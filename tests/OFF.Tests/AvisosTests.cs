@@ -49,14 +49,14 @@ public class AvisosTests
     [Fact]
     public void Edicao_mostra_o_aviso_alterna_negrito_e_salva_com_o_mesmo_id()
     {
-        var aviso = new Aviso(42, "Título", "aviso importante", "009", 3, Ontem, Ontem.AddDays(5), false, Ontem, false,
+        var aviso = new Aviso(42, "Título", "aviso importante", "007", 2, Ontem, Ontem.AddDays(5), false, Ontem, false,
             @"{\rtf1\ansi\deff0{\fonttbl{\f0 Arial;}}\f0 aviso \b importante\b0\par}");
         using var form = new AvisoEdicaoForm([new RepresentanteCadastro("007", "Ana", true), new RepresentanteCadastro("009", "Inativo", false)], aviso);
         form.Show();
         Application.DoEvents();
         var controles = Todos(form).ToList();
         var editor = controles.OfType<RichTextBox>().Single();
-        Assert.Equal(["Título", "009", "URGENTE"], controles.Where(c => c is TextBox || c is ComboBox).Select(c => c.Text));
+        Assert.Equal(["Título", "007 - Ana", "IMPORTANTE"], controles.Where(c => c is TextBox || c is ComboBox).Select(c => c.Text));
         Assert.True(controles.OfType<DateTimePicker>().Last().Checked);
         editor.Select(7, 1);
         Assert.True(editor.SelectionFont.Bold);
@@ -79,12 +79,18 @@ public class AvisosTests
         typeof(Control).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)!
             .Invoke(salvar, [new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)]);
         var salvo = form.AvisoEditado!;
-        Assert.Equal((42L, "009", 3, false, Ontem.AddDays(5)), (salvo.IdWeb, salvo.CodRepr, salvo.Prioridade, salvo.Ativo, salvo.DataFim));
+        Assert.Equal((42L, "007", 2, false, Ontem.AddDays(5)), (salvo.IdWeb, salvo.CodRepr, salvo.Prioridade, salvo.Ativo, salvo.DataFim));
         using var exibido = new RichTextBox();
         exibido.Rtf = salvo.MensagemRtf;
         exibido.Select(0, 1);
         Assert.False(exibido.SelectionFont.Bold);
         exibido.Select(7, 1);
         Assert.True(exibido.SelectionFont.Bold);
+
+        // A target that is no longer an active representative is added to the list and kept.
+        using var inativo = new AvisoEdicaoForm([new RepresentanteCadastro("009", "Inativo", false)], aviso with { CodRepr = "009", Prioridade = 3 });
+        inativo.Show();
+        Application.DoEvents();
+        Assert.Equal(["009", "URGENTE"], Todos(inativo).OfType<ComboBox>().Select(c => c.Text));
     }
 }
