@@ -21,8 +21,9 @@ public sealed class InstalacaoConfigService
     }
 
     /// <summary>
-    /// Local number: month (yyMM), representative code (3 digits) and the sequence (8 digits), the
-    /// shape whose last 8 digits a linked auxiliary order replaces by "PA" and 6 digits.
+    /// Local number: day (yyMMdd), representative code (3 digits) and the sequence (8 digits), the
+    /// shape whose last 8 digits a linked auxiliary order replaces by "PA" and 6 digits; the day keeps
+    /// that prefix apart from a standalone auxiliary number's {yyMM}{rep}.
     /// </summary>
     public PedidoIdentidade GerarIdentidade(string? codRepr, DateTime data)
     {
@@ -33,7 +34,7 @@ public sealed class InstalacaoConfigService
             Gravar(dados);
             var repr = new string((codRepr ?? "").Where(char.IsDigit).ToArray()).PadLeft(3, '0');
             return new PedidoIdentidade(Guid.NewGuid(), dados.InstalacaoUid, Environment.MachineName, dados.Sequencia,
-                $"{data:yyMM}{repr.Substring(repr.Length - 3)}{dados.Sequencia:D8}");
+                $"{data:yyMMdd}{repr.Substring(repr.Length - 3)}{dados.Sequencia:D8}");
         }
     }
 

@@ -54,6 +54,12 @@ public class PedidoPaTests
         var p = Novo(id);
         await local.SalvarAsync(p, Ana);
         Assert.Equal($"{p.CriadoEm:yyMM}007PA000001", p.NumeroLocal);
+        // A linked order made next, from a normal order numbered by the program, never takes a standalone number.
+        var normal = new Pedido { IdLocal = 1, PedidoUid = Guid.NewGuid(), CodigoRepresentante = "007",
+            NumeroLocalArmazenado = new InstalacaoConfigService().GerarIdentidade("007", p.CriadoEm).NumeroLocal };
+        var vinculado = new PedidoPa();
+        PedidoPaVinculoService.CopiarNegociacao(normal, new Cliente { IdLocal = id }, vinculado);
+        Assert.NotEqual(p.NumeroLocal[..^6], vinculado.NumeroLocal[..^6]);
         p.Status = "D";
         await local.SalvarAsync(p, Ana);
         var pasta = Path.Combine(TestEnv.Raiz, "smtp-pa-" + Guid.NewGuid().ToString("N"));

@@ -86,7 +86,7 @@ public class PedidoTests
     {
         var a = new Ambiente(Catalogo);
         var pedido = await a.NovoPedidoAsync();
-        Assert.Equal(DateTime.Now.ToString("yyMM") + "007", pedido.NumeroLocal.Substring(0, 7));
+        Assert.Equal(DateTime.Now.ToString("yyMMdd") + "007", pedido.NumeroLocal.Substring(0, 9));
 
         await a.IncluirAsync(pedido.IdLocal, "121234", 0, 3, 0);
         await a.IncluirAsync(pedido.IdLocal, "221111", 1, 1);
