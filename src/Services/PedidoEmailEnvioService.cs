@@ -52,8 +52,7 @@ public sealed class PedidoEmailEnvioService
         string numeroWeb,
         CancellationToken cancellationToken = default)
     {
-        var (conteudo, envio, pdf) = await MontarAsync(pedido, numeroWeb, cancellationToken);
-        await _arquivoNuvem.GuardarAsync(numeroWeb, pdf, cancellationToken);
+        var (conteudo, envio) = await MontarAsync(pedido, numeroWeb, cancellationToken, guardarPdf: true);
 
         var fila = await _emailRepository.CriarOuObterAsync(conteudo, cancellationToken);
         if (fila.Status != Pendente)
@@ -74,7 +73,7 @@ public sealed class PedidoEmailEnvioService
         string numeroWeb,
         CancellationToken cancellationToken = default)
     {
-        var (conteudo, envio, _) = await MontarAsync(pedido, numeroWeb, cancellationToken);
+        var (conteudo, envio) = await MontarAsync(pedido, numeroWeb, cancellationToken);
         var fila = await _emailRepository.CriarOuObterAsync(conteudo, cancellationToken);
 
         var token = Guid.NewGuid();
@@ -108,19 +107,22 @@ public sealed class PedidoEmailEnvioService
         return true;
     }
 
-    private async Task<(PedidoEmailFilaConteudo Conteudo, EmailDestinatariosEnvio Envio, byte[] Pdf)> MontarAsync(
+    private async Task<(PedidoEmailFilaConteudo Conteudo, EmailDestinatariosEnvio Envio)> MontarAsync(
         PedidoTransmissao pedido,
         string numeroWeb,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        bool guardarPdf = false)
     {
         ArgumentNullException.ThrowIfNull(pedido);
+        var relatorio = await MontarRelatorioAsync(pedido, cancellationToken);
+        var pdf = PedidoPdfService.GerarBytes(relatorio);
+        // The PDF is kept for the upload before the recipients are checked, which may refuse the e-mail.
+        if (guardarPdf) await _arquivoNuvem.GuardarAsync(numeroWeb, pdf, cancellationToken);
         var destinatarios = await _destinatariosService.ObterAsync(pedido, cancellationToken);
         var envio = _emailService.PrepararDestinatarios(
             destinatarios.EmailCliente,
             destinatarios.EmailRepresentante,
             destinatarios.Copias);
-        var relatorio = await MontarRelatorioAsync(pedido, cancellationToken);
-        var pdf = PedidoPdfService.GerarBytes(relatorio);
 
         var conteudo = new PedidoEmailFilaConteudo(
             pedido.PedidoUid,
@@ -136,7 +138,7 @@ public sealed class PedidoEmailEnvioService
             numeroWeb + ".pdf",
             "application/pdf",
             pdf);
-        return (conteudo, envio, pdf);
+        return (conteudo, envio);
     }
 
     /// <summary>

@@ -94,6 +94,27 @@ public class TransmissaoTests
     }
 
     [Fact]
+    public async Task Email_invalido_do_cliente_para_a_transmissao_depois_de_guardar_o_pdf()
+    {
+        var c = await MontarAsync();
+        await c.Descarregamento.ExecutarAsync();
+        using (var conexao = c.Local.CriarConexao())
+        {
+            await conexao.OpenAsync();
+            using var comando = conexao.CreateCommand();
+            comando.CommandText = "UPDATE Clientes SET Email = NULL;";
+            await comando.ExecuteNonQueryAsync();
+        }
+        var pdf = Path.Combine(CaminhosApp.PastaDados, "AnexosPendentes", "000000000001.pdf");
+        if (File.Exists(pdf)) File.Delete(pdf);
+
+        var erro = await Assert.ThrowsAsync<InvalidDataException>(() => c.Transmissao.ExecutarAsync(c.Sessao));
+        Assert.EndsWith("não está cadastrado ou é inválido.", erro.Message);
+        Assert.Equal(StatusPedido.Transferido, (await c.Pedidos.ObterPorIdAsync(c.PedidoId))!.Status);
+        Assert.True(File.Exists(pdf));
+    }
+
+    [Fact]
     public async Task Smtp_fora_deixa_email_na_fila_e_reenvio_envia()
     {
         var c = await MontarAsync();
