@@ -19,7 +19,7 @@ namespace OFF.Data
         /// Schema_Versao at or below this value, and a local file already above it is refused
         /// rather than opened.
         /// </summary>
-        public const int VersaoAtual = 29;
+        public const int VersaoAtual = 30;
         public DatabaseInitializer(SqliteConnectionFactory connectionFactory, InstalacaoConfigService instalacaoConfigService) { _connectionFactory = connectionFactory; _instalacaoConfigService = instalacaoConfigService; }
         public void Inicializar()
         {
@@ -111,9 +111,23 @@ INSERT OR IGNORE INTO OFF_PA_Sequencia VALUES(1,0);UPDATE Schema_Versao SET Vers
                 m.CommandText="ALTER TABLE Produtos ADD COLUMN Outlet INTEGER NOT NULL DEFAULT 0;\r\nALTER TABLE Produtos ADD COLUMN UltimaColecao INTEGER NOT NULL DEFAULT 1;\r\nUPDATE Schema_Versao SET Versao = 27 WHERE Id = 1;";m.ExecuteNonQuery();t.Commit();
             }
             if(versao<28)MigrarParaVersao28(conexao);
-            // This is the final step, to version 29. Its condition is written against VersaoAtual,
-            // which is 29 here.
-            if(versao<VersaoAtual)MigrarParaVersao29(conexao);
+            if(versao<29)MigrarParaVersao29(conexao);
+            if(versao<30)
+            {
+                // Version 30 lets Pedidos keep the 20% wholesale discount. Widening a CHECK leaves
+                // every stored row valid, so the table's recorded SQL is edited in place, by
+                // SQLite's writable_schema procedure, and the schema version is bumped to reload it.
+                using var t=conexao.BeginTransaction();using var m=conexao.CreateCommand();m.Transaction=t;
+                m.CommandText="PRAGMA schema_version;";var esquema=Convert.ToInt64(m.ExecuteScalar());
+                m.CommandText=$"""
+PRAGMA writable_schema=ON;
+UPDATE sqlite_schema SET sql=replace(sql,'Desconto_Percentual IN (0, 5, 10)','Desconto_Percentual IN (0, 5, 10, 20)') WHERE type='table' AND name='Pedidos';
+PRAGMA schema_version={esquema+1};
+PRAGMA writable_schema=OFF;
+UPDATE Schema_Versao SET Versao = 30 WHERE Id = 1;
+""";
+                m.ExecuteNonQuery();t.Commit();
+            }
         }
         /// <summary>
         /// Rebuilds Pedido_Itens because SQLite cannot change a table's UNIQUE constraints in

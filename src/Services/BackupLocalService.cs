@@ -160,7 +160,7 @@ public sealed class BackupLocalService
 
     /// <summary>
     /// Checks, in order: both required entries exist, format and application name match, schema is
-    /// not newer than 29, the hash matches, the database passes the integrity check, and schema
+    /// not newer than the program's (DatabaseInitializer.VersaoAtual), the hash matches, the database passes the integrity check, and schema
     /// version and size agree with the manifest. Any mismatch throws InvalidDataException.
     /// </summary>
     public async Task<BackupLocalResultado> ValidarPacoteAsync(string arquivo, CancellationToken cancellationToken = default)
@@ -194,10 +194,10 @@ public sealed class BackupLocalService
             if (manifesto.Formato != 1 || manifesto.Aplicacao != "Garriren Conecta")
                 throw new InvalidDataException("O formato do backup não é compatível.");
 
-            if (manifesto.VersaoSchema > 29)
+            if (manifesto.VersaoSchema > Data.DatabaseInitializer.VersaoAtual)
                 throw new InvalidDataException(
                     $"O backup usa o banco versão {manifesto.VersaoSchema}, " +
-                    $"mas este programa suporta até a versão {29}.");
+                    $"mas este programa suporta até a versão {Data.DatabaseInitializer.VersaoAtual}.");
 
             var hashAtual = await CalcularSha256Async(caminhoBanco, cancellationToken);
             // The hash comparison ignores case because Convert.ToHexString yields uppercase.

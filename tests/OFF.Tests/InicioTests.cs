@@ -33,11 +33,11 @@ public class InicioTests
             conexao.Open();
             using var comando = conexao.CreateCommand();
             comando.CommandText = "SELECT Versao FROM Schema_Versao;";
-            Assert.Equal(29L, comando.ExecuteScalar());
-            comando.CommandText = "UPDATE Schema_Versao SET Versao = 30;";
+            Assert.Equal(30L, comando.ExecuteScalar());
+            comando.CommandText = "UPDATE Schema_Versao SET Versao = 31;";
             comando.ExecuteNonQuery();
         }
         var erro = Assert.Throws<InvalidDataException>(() => new Data.DatabaseInitializer(fabrica, new Configuration.InstalacaoConfigService()).Inicializar());
-        Assert.Contains("versão 30", erro.Message);
+        Assert.Contains("versão 31", erro.Message);
     }
 }

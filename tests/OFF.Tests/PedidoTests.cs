@@ -85,7 +85,8 @@ public class PedidoTests
     public async Task Pedido_salvo_recebe_itens_e_finaliza_com_totais()
     {
         var a = new Ambiente(Catalogo);
-        var pedido = await a.NovoPedidoAsync();
+        // A wholesale order, the one sale type given the 20% discount.
+        var pedido = await a.NovoPedidoAsync(p => { p.TipoVendaCodigo = "02"; p.DescontoPercentual = 20; });
         Assert.Equal(DateTime.Now.ToString("yyMMdd") + "007", pedido.NumeroLocal.Substring(0, 9));
 
         await a.IncluirAsync(pedido.IdLocal, "121234", 0, 3, 0);
@@ -96,19 +97,19 @@ public class PedidoTests
         ag.Quantidade = 2;
         await a.Itens.SalvarQuantidadesAsync(pedido.IdLocal, itens[0].Variacoes, "ANA");
 
-        // 3 x 11.00 + 2 x 8.80 + 2 x 22.00 = 94.60; discount 5% = 4.73; IPI 2.57 + 1.37 + 3.43.
+        // 3 x 11.00 + 2 x 8.80 + 2 x 22.00 = 94.60; discount 20% = 18.92; IPI 2.57 + 1.37 + 3.43.
         var salvo = (await a.Pedidos.ObterPorIdAsync(pedido.IdLocal))!;
-        Assert.Equal((94.60m, 4.73m, 7.37m, 97.24m), (salvo.ValorBruto, salvo.ValorDesconto, salvo.ValorIpi, salvo.ValorTotalComIpi));
+        Assert.Equal((94.60m, 18.92m, 7.37m, 83.05m), (salvo.ValorBruto, salvo.ValorDesconto, salvo.ValorIpi, salvo.ValorTotalComIpi));
         Assert.Equal(new[] { 5, 2 }, (await a.Itens.ListarAsync(pedido.IdLocal)).Select(i => i.QuantidadeTotal));
 
         var resultado = await a.FinalizarAsync(pedido.IdLocal);
         Assert.Equal(new[] { pedido.IdLocal }, resultado.PedidosGerados);
         var final = (await a.Pedidos.ObterPorIdAsync(pedido.IdLocal))!;
-        Assert.Equal((StatusPedido.Digitado, pedido.NumeroLocal, 97.24m, "OBS"), (final.Status, final.NumeroLocal, final.ValorTotalComIpi, final.Observacao));
+        Assert.Equal((StatusPedido.Digitado, pedido.NumeroLocal, 83.05m, "OBS"), (final.Status, final.NumeroLocal, final.ValorTotalComIpi, final.Observacao));
         // One ItemPed line per commercial line; ListaPV holds a head row per line plus one per variation with quantity.
         Assert.Equal(3L, a.Escalar("SELECT COUNT(*) FROM Pedido_ItemPed WHERE Pedido_Id_Local = $id", pedido.IdLocal));
         Assert.Equal(7L, a.Escalar("SELECT COUNT(*) FROM Pedido_ListaPV WHERE Pedido_Id_Local = $id", pedido.IdLocal));
-        Assert.Equal(52.01m + 45.23m, Convert.ToDecimal(a.Escalar("SELECT SUM(Valor_Item_Liq) FROM Pedido_ItemPed WHERE Pedido_Id_Local = $id", pedido.IdLocal)));
+        Assert.Equal(83.05m, Convert.ToDecimal(a.Escalar("SELECT SUM(Valor_Item_Liq) FROM Pedido_ItemPed WHERE Pedido_Id_Local = $id", pedido.IdLocal)));
     }
 
     [Fact]
@@ -188,7 +189,7 @@ public class PedidoTests
         var finalizado = (await a.Pedidos.ObterPorIdAsync(pedido.IdLocal))!;
         await Assert.ThrowsAsync<InvalidOperationException>(() => a.Pedidos.SalvarCabecalhoAsync(finalizado));
 
-        // The local table takes only 0, 5 or 10 as discount, so 20% reaches the service only in memory.
+        // 20% is refused for a sale type other than wholesale.
         var varejo = await a.NovoPedidoAsync();
         await a.IncluirAsync(varejo.IdLocal, "221111", 1);
         varejo.DescontoPercentual = 20;
