@@ -392,7 +392,7 @@ public partial class MainForm
             BackColor = Color.FromArgb(232, 236, 241)
         };
         _dgvPedidos.Columns.AddRange(
-            CriarColunaPedido("NumeroLocal", "Pedido local", 120, alinhamento: DataGridViewContentAlignment.MiddleLeft),
+            CriarColunaPedido("NumeroLocal", "Pedido local", 135, alinhamento: DataGridViewContentAlignment.MiddleLeft),
             CriarColunaPedido("Tipo", "Tipo", 75, alinhamento: DataGridViewContentAlignment.MiddleLeft),
             CriarColunaPedido("NumeroWeb", "Pedido web", 110, alinhamento: DataGridViewContentAlignment.MiddleLeft),
             CriarColunaPedido("CodigoCliente", "Cliente", 80, alinhamento: DataGridViewContentAlignment.MiddleLeft),
