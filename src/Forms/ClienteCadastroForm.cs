@@ -204,7 +204,13 @@ public class ClienteCadastroForm : BaseForm
         Shown += ClienteCadastroForm_Shown;
         btnParcelas.Click += BtnParcelas_Click;
         btnSalvar.Click += BtnSalvar_Click;
-        btnFechar.Click += (_, _) => Close();
+        btnFechar.Click += (_, _) =>
+        {
+            // Closing validates the boxes again; unmarked document boxes skip their check, so Fechar
+            // closes even while one holds an invalid number.
+            txtCPF.Modified = txtCNPJ.Modified = false;
+            Close();
+        };
         btnBuscarCEP.Click += BtnBuscarCEP_Click;
         dtpDataPessoa.ValueChanged += (_, _) => AtualizarFormatoDataPessoa();
         _timerFinanceiro.Tick += (_, _) => AlternarDestaqueFinanceiro();
@@ -717,6 +723,14 @@ public class ClienteCadastroForm : BaseForm
         {
             MessageBox.Show(
                 "A consulta do CEP demorou mais que o esperado.",
+                "Garriren Conecta",
+                MessageBoxButtons.OK,
+                MessageBoxIcon.Warning);
+        }
+        catch (System.Text.Json.JsonException)
+        {
+            MessageBox.Show(
+                "A consulta do CEP retornou uma resposta inesperada.",
                 "Garriren Conecta",
                 MessageBoxButtons.OK,
                 MessageBoxIcon.Warning);

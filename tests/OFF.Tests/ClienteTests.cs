@@ -1,3 +1,6 @@
+using System.Reflection;
+using System.Windows.Forms;
+using OFF.Forms;
 using OFF.Models;
 using OFF.Repositories;
 using OFF.Services;
@@ -43,6 +46,29 @@ public class ClienteTests
             repo.InserirLocalAsync(new ClienteNovo("F", "52998224725", null, Edicao("OUTRO", "010")), Rep010, DateTime.Now));
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() =>
             repo.InserirLocalAsync(new ClienteNovo("F", "39053344705", null, Edicao("OUTRO", "010")), Rep020, DateTime.Now));
+    }
+
+    [Fact]
+    public void FecharSaiDoCadastroMesmoComCpfInvalido()
+    {
+        var banco = TestEnv.NovoBancoLocal();
+        using var form = new ClienteCadastroForm(Rep010, new ClienteLocalRepository(banco), new DadosAuxiliaresLocalRepository(banco),
+            new ParcelaReceberLocalRepository(banco));
+        form.Show();
+        Application.DoEvents();
+        Control Campo(string nome) => (Control)typeof(ClienteCadastroForm).GetField(nome, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
+        ((RadioButton)Campo("rbFisica")).Checked = true;
+        var cpf = (TextBox)Campo("txtCPF");
+        cpf.Focus();
+        cpf.Text = "111.111.111-12";
+        cpf.Modified = true;
+        // A refused check shows its message box; the timer answers it, so the test ends either way.
+        using var resposta = new System.Windows.Forms.Timer { Interval = 300, Enabled = true };
+        resposta.Tick += (_, _) => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm")?.Close();
+
+        ((Button)Campo("btnFechar")).PerformClick();
+
+        Assert.False(form.Visible);
     }
 
     [Fact]
