@@ -374,7 +374,15 @@ public partial class MainForm
 
         // The connection cannot change while clients are still waiting to be transmitted, since
         // they would be sent to a different database.
-        if (await _descarregamentoService.ExistemPendenciasAsync())
+        bool existemPendencias;
+        try { existemPendencias = await _descarregamentoService.ExistemPendenciasAsync(); }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Não foi possível verificar os clientes pendentes.\n\n" + ex.Message,
+                            "Garriren Conecta", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return;
+        }
+        if (existemPendencias)
         {
             MessageBox.Show(
                 "Existem clientes pendentes de transmissão.\n\nTransmita os clientes antes de alterar a conexão.",
