@@ -391,7 +391,7 @@ public partial class MainForm : BaseForm
     {
         btnMenuRelatorios.Enabled = true;
         _pnlGrupoRelatorios.Margin = new Padding(0, 0, 8, 0);
-        _pnlGrupoRelatorios.Size = new Size(438, 84);
+        _pnlGrupoRelatorios.Size = new Size(584, 84);
         _pnlGrupoRelatorios.Visible = false;
 
         var lblTitulo = new Label

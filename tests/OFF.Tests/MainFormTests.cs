@@ -148,5 +148,10 @@ public class MainFormTests
 
         using var documento = PdfReader.Open(caminho, PdfDocumentOpenMode.Import);
         Assert.Equal(1, documento.PageCount);
+
+        // Every button of the reports tab lies inside its group, so each report can be opened.
+        using var form = new MainForm();
+        var grupo = (Panel)typeof(MainForm).GetField("_pnlGrupoRelatorios", Privado)!.GetValue(form)!;
+        Assert.All(grupo.Controls.OfType<Button>(), botao => Assert.True(botao.Right <= grupo.ClientSize.Width, botao.Text));
     }
 }
