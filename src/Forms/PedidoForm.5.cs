@@ -145,6 +145,16 @@ public partial class PedidoForm : BaseForm
             return;
         }
 
+        if (_cabecalhoAlterado)
+        {
+            MessageBox.Show(
+                "Salve as alterações do cabeçalho antes de editar os itens.",
+                "Garriren Conecta",
+                MessageBoxButtons.OK,
+                MessageBoxIcon.Warning);
+            return;
+        }
+
         txtItem.Text = item.Item;
         // Focus is moved only once the busy state has been entered; an early return leaves the
         // field as it was.
