@@ -406,6 +406,8 @@ public sealed class BackupLocalService
                 $"off-antes-restauracao-{instante}.db");
 
             File.Copy(_bancoLocal, fallback, true);
+            if (File.Exists(_bancoLocal + "-wal"))
+                File.Copy(_bancoLocal + "-wal", fallback + "-wal", true);
             Registrar(
                 "ATENCAO",
                 "A base anterior não passou na validação e foi preservada sem alterações: " + fallback);
