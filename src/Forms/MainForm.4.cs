@@ -23,7 +23,15 @@ public partial class MainForm : BaseForm
             return;
         }
 
-        var haviaPendencias = await _descarregamentoService.ExistemPendenciasAsync();
+        bool haviaPendencias;
+        try { haviaPendencias = await _descarregamentoService.ExistemPendenciasAsync(); }
+        catch (Exception ex)
+        {
+            CancelarAberturaAposAtualizacao();
+            MessageBox.Show("Não foi possível verificar os clientes pendentes.\n\n" + ex.Message,
+                            "Garriren Conecta", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return;
+        }
         if (haviaPendencias)
         {
             using var pendenciasForm = new PendenciasForm(true);
