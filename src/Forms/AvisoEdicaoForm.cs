@@ -218,14 +218,14 @@ public sealed partial class AvisoEdicaoForm : BaseForm
         campo.CustomFormat = "dd/MM/yyyy HH:mm";
     }
 
-    private static Button CriarBotao(string texto, Color fundo, Color fonte)
+    private static Button CriarBotao(string texto, Color fundo, Color corTexto)
     {
         Button botao = new()
         {
             Text = texto,
             Size = new Size(130, 42),
             BackColor = fundo,
-            ForeColor = fonte,
+            ForeColor = corTexto,
             FlatStyle = FlatStyle.Flat,
             Font = new Font("Segoe UI", 9F, FontStyle.Bold),
             Margin = new Padding(10, 8, 0, 0)

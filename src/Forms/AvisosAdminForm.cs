@@ -292,19 +292,19 @@ public sealed class AvisosAdminForm : BaseForm
         };
     }
 
-    private static Button CriarBotao(string texto, Color fundo, Color fonte, int largura)
+    private static Button CriarBotao(string texto, Color fundo, Color corTexto, int largura)
     {
         Button botao = new();
-        ConfigurarBotao(botao, texto, fundo, fonte, largura);
+        ConfigurarBotao(botao, texto, fundo, corTexto, largura);
         return botao;
     }
 
-    private static void ConfigurarBotao(Button botao, string texto, Color fundo, Color fonte, int largura)
+    private static void ConfigurarBotao(Button botao, string texto, Color fundo, Color corTexto, int largura)
     {
         botao.Text = texto;
         botao.Size = new Size(largura, 42);
         botao.BackColor = fundo;
-        botao.ForeColor = fonte;
+        botao.ForeColor = corTexto;
         botao.FlatStyle = FlatStyle.Flat;
         botao.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
         botao.Margin = new Padding(10, 8, 0, 0);

@@ -258,8 +258,8 @@ public sealed class AvisosForm : BaseForm
             {
                 // Unread notices show "NOVO" in the first column. The row's Tag keeps the Aviso
                 // that ObterSelecionado reads.
-                var linha = _dgvAvisos.Rows.Add(aviso.Lido ? "" : "NOVO", aviso.Titulo, aviso.DataInicio.ToString("dd/MM/yyyy"));
-                var row = _dgvAvisos.Rows[linha];
+                var indice = _dgvAvisos.Rows.Add(aviso.Lido ? "" : "NOVO", aviso.Titulo, aviso.DataInicio.ToString("dd/MM/yyyy"));
+                var row = _dgvAvisos.Rows[indice];
                 row.Tag = aviso;
                 if (!aviso.Lido)
                 {

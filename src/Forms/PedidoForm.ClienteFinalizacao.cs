@@ -300,11 +300,11 @@ public partial class PedidoForm : BaseForm
                     MessageBoxButtons.YesNo,
                     MessageBoxIcon.Warning,
                     MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
-            var ufsCentroOestePara10 = new[] { "AC", "AP", "AM", "PA", "RO", "TO", "GO", "RR", "DF", "MT", "MS" };
-            var uF10 = estadoCliente?.ToUpperInvariant();
+            var ufsCentroOesteNorte = new[] { "AC", "AP", "AM", "PA", "RO", "TO", "GO", "RR", "DF", "MT", "MS" };
+            var uf = estadoCliente?.ToUpperInvariant();
             // The regional warning is suppressed when the individual-outside-MG warning already
             // applied, so the user is asked about the 10% minimum at most once.
-            if (!representanteEspecial039 && uF10 is not null && ufsCentroOestePara10.Contains(uF10) &&
+            if (!representanteEspecial039 && uf is not null && ufsCentroOesteNorte.Contains(uf) &&
                 _pedido.TabelaPercentual < 10m && !pessoaFisicaForaMg &&
                 MessageBox.Show("Esta venda está fora do parâmetro esperado: clientes do Centro-Oeste e Norte devem utilizar tabela com acréscimo mínimo de 10%.\n\nDeseja continuar?",
                     "Garriren Conecta - Parâmetro regional", MessageBoxButtons.YesNo, MessageBoxIcon.Warning,
@@ -341,8 +341,8 @@ public partial class PedidoForm : BaseForm
             }
 
             // Export sales ("05") and the 039 representative never get the low-content question;
-            // both then finalize with bai false.
-            var bai = !representanteEspecial039 && _pedido.TipoVendaCodigo != "05" &&
+            // both then finalize with baixoTeor false.
+            var baixoTeor = !representanteEspecial039 && _pedido.TipoVendaCodigo != "05" &&
                       MessageBox.Show("Pedido de baixo teor?", "Garriren Conecta - Finalizar pedido",
                           MessageBoxButtons.YesNo, MessageBoxIcon.Question,
                           MessageBoxDefaultButton.Button2) == DialogResult.Yes;
@@ -350,7 +350,7 @@ public partial class PedidoForm : BaseForm
             var resultadoFinalizacao = await _pedidoFinalizacaoService.FinalizarAsync(
                 _pedido,
                 _itens,
-                bai,
+                baixoTeor,
                 observacaoFinal,
                 financeiro,
                 _pedido.TratativaFinanceira,
@@ -376,9 +376,9 @@ public partial class PedidoForm : BaseForm
                     var repAux = new OFF.Repositories.PedidoPaLocalRepository(new OFF.Data.SqliteConnectionFactory(null));
                     // SingleOrDefault throws if more than one open ("N") auxiliary order points to
                     // this order; the inner catch turns that into the auxiliary message.
-                    var auxLig = (await repAux.ListarAsync(_contextoAcesso.EmOperacao))
+                    var auxiliarVinculado = (await repAux.ListarAsync(_contextoAcesso.EmOperacao))
                         .SingleOrDefault(p => p.PedidoNormalUid == _pedido.PedidoUid && p.Status == "N");
-                    if (auxLig != null && MessageBox.Show(this,
+                    if (auxiliarVinculado != null && MessageBox.Show(this,
                             "Deseja abrir o pedido auxiliar vinculado para finalizar também?",
                             "Pedido auxiliar", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
                         await AbrirAuxiliarAsync();

@@ -487,7 +487,7 @@ public sealed class BackupLocalService
         var manter = backups.Take(7).Select(file => file.FullName)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-        var maisAntigos = backups
+        var semanasRecentes = backups
             .GroupBy(file =>
             {
                 var data = file.LastWriteTime.Date;
@@ -500,7 +500,7 @@ public sealed class BackupLocalService
 
         // Groups keep the descending date order, so First() is the latest package of that week. It
         // may already be among the 7 kept.
-        foreach (var grupo in maisAntigos)
+        foreach (var grupo in semanasRecentes)
             manter.Add(grupo.First().FullName);
 
         foreach (var file in backups.Where(file => !manter.Contains(file.FullName)))

@@ -114,16 +114,16 @@ public sealed partial class CatalogoOportunidadesService(string pasta)
             // A caption counts as in the same row when its Y is within two caption heights; the
             // distance is measured left edge to left edge, so a neighbour 300 px to the right
             // limits the width to 300.
-            var esquerda = legendas.Where(l => Math.Abs(l.Y - legenda.Y) < legenda.Height * 2 && l.X > legenda.X + legenda.Width).Select(l => l.X - legenda.X).DefaultIfEmpty(float.MaxValue).Min();
-            var direita = legendas.Where(l => Math.Abs(l.Y - legenda.Y) < legenda.Height * 2 && l.X < legenda.X - legenda.Width).Select(l => legenda.X - l.X).DefaultIfEmpty(float.MaxValue).Min();
-            var largura = Math.Min(Math.Min(esquerda, direita), pagina.Width / 3f);
+            var distanciaDireita = legendas.Where(l => Math.Abs(l.Y - legenda.Y) < legenda.Height * 2 && l.X > legenda.X + legenda.Width).Select(l => l.X - legenda.X).DefaultIfEmpty(float.MaxValue).Min();
+            var distanciaEsquerda = legendas.Where(l => Math.Abs(l.Y - legenda.Y) < legenda.Height * 2 && l.X < legenda.X - legenda.Width).Select(l => legenda.X - l.X).DefaultIfEmpty(float.MaxValue).Min();
+            var largura = Math.Min(Math.Min(distanciaDireita, distanciaEsquerda), pagina.Width / 3f);
             var bottomAnterior = legendas.Where(l => Math.Abs(l.X - legenda.X) < legenda.Width && l.Y < legenda.Y - legenda.Height * 2).Select(l => l.Y).DefaultIfEmpty(-1).Max();
-            var topoAnterior = legendas.Where(l => Math.Abs(l.X - legenda.X) < legenda.Width && l.Y > legenda.Y + legenda.Height * 2).Select(l => l.Y - legenda.Y).DefaultIfEmpty(largura).Min();
+            var distanciaAbaixo = legendas.Where(l => Math.Abs(l.X - legenda.X) < legenda.Width && l.Y > legenda.Y + legenda.Height * 2).Select(l => l.Y - legenda.Y).DefaultIfEmpty(largura).Min();
             // With a caption above, the area starts four of its heights below that caption's Y;
             // otherwise it reaches up by the gap to the caption below (or the width) minus three
             // heights, clamped at 0. Example: Y 500, height 20, width 400 gives 500 - 400 + 60 =
             // 160.
-            var y = bottomAnterior >= 0 ? bottomAnterior + legenda.Height * 4f : Math.Max(0, legenda.Y - topoAnterior + legenda.Height * 3f);
+            var y = bottomAnterior >= 0 ? bottomAnterior + legenda.Height * 4f : Math.Max(0, legenda.Y - distanciaAbaixo + legenda.Height * 3f);
             var x = Math.Max(0, legenda.X - legenda.Height);
             // Height ends four caption heights below the caption's Y, clipped to the page; width
             // keeps one caption height clear of the neighbour and never passes the right edge.

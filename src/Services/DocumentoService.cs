@@ -17,9 +17,9 @@ public static class DocumentoService
 
         // Any other person type, including null or lowercase, gives 0 and makes the document
         // invalid.
-        int inicio = tipoPessoa == "F" ? 11 : tipoPessoa == "J" ? 14 : 0;
+        int quantidadeEsperada = tipoPessoa == "F" ? 11 : tipoPessoa == "J" ? 14 : 0;
         // Confere tamanho, se é todo dígito e se não é sequência repetida ("11111111111").
-        if (inicio == 0 || digitos.Length != inicio ||
+        if (quantidadeEsperada == 0 || digitos.Length != quantidadeEsperada ||
             digitos.Any(c => c < '0' || c > '9') ||
             digitos.Distinct().Count() == 1)
         {
@@ -27,7 +27,7 @@ public static class DocumentoService
         }
         // Checks the two final check digits in turn; the second sum covers the first check digit
         // as well.
-        for (int pos = inicio - 2; pos < inicio; pos++)
+        for (int pos = quantidadeEsperada - 2; pos < quantidadeEsperada; pos++)
         {
             int soma = 0;
             for (int i = 0; i < pos; i++)

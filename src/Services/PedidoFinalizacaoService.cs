@@ -165,14 +165,14 @@ public sealed class PedidoFinalizacaoService
     {
         var blocosDefinidos = new List<IReadOnlyList<GrupoPedido>>();
         var atual = new List<GrupoPedido>();
-        var itensListaPv = 0;
+        var itensItemPed = 0;
         var linhasListaPv = 0;
 
         foreach (var grupo in grupos)
         {
             // Each group becomes exactly one Pedido_ItemPed line, so the item count grows by one
             // per group.
-            var excedeItem = itensListaPv + 1 > LimiteItemPed;
+            var excedeItem = itensItemPed + 1 > LimiteItemPed;
             var excedeLista = linhasListaPv + grupo.QuantidadeListaPv > LimiteListaPv;
 
             // The atual.Count check stops an empty block from being emitted. A single group over
@@ -181,12 +181,12 @@ public sealed class PedidoFinalizacaoService
             {
                 blocosDefinidos.Add(atual);
                 atual = [];
-                itensListaPv = 0;
+                itensItemPed = 0;
                 linhasListaPv = 0;
             }
 
             atual.Add(grupo);
-            itensListaPv++;
+            itensItemPed++;
             linhasListaPv += grupo.QuantidadeListaPv;
         }
 
