@@ -263,10 +263,10 @@ public partial class PedidoForm : BaseForm
             // acknowledgement.
             if (!representanteEspecial039 &&
                 !PedidoFreteService.IsentoMinimoPorMunicipio(_pedido.CidadeCliente, _pedido.EstadoCliente) &&
-                !_pedido.Inclusao && !_pedido.Brinde && !_pedido.PedidoEspecial && totalLiquidoNormal < 1700m)
+                !_pedido.Inclusao && !_pedido.Brinde && !_pedido.PedidoEspecial && totalLiquidoNormal < ValorMinimoFrete)
             {
                 var resposta = MessageBox.Show(
-                    $"O valor total do pedido não atingiu o valor mínimo {1700m:C2}.\n\n" +
+                    $"O valor total do pedido não atingiu o valor mínimo {ValorMinimoFrete:C2}.\n\n" +
                     "Será cobrado frete.\n\nDeseja continuar?",
                     "Garriren Conecta - Valor mínimo do pedido",
                     MessageBoxButtons.YesNo,
@@ -278,7 +278,7 @@ public partial class PedidoForm : BaseForm
             // Only items flagged ContaComoModelo are checked; with a single such item of 4 pieces
             // the wholesale warning appears, and any answer other than Yes stops finalizing.
             if (!representanteEspecial039 && _pedido.TipoVendaCodigo == "02" &&
-                _itens.Where(item => item.ContaComoModelo).Any(item => item.QuantidadeTotal < 5) &&
+                _itens.Where(item => item.ContaComoModelo).Any(item => item.QuantidadeTotal < QuantidadeMinimaAtacado) &&
                 MessageBox.Show(
                     "Esta venda está fora do parâmetro esperado para ATACADO: existem modelos com menos de 5 peças.\n\nDeseja continuar?",
                     "Garriren Conecta - Parâmetro de atacado",
@@ -443,7 +443,7 @@ public partial class PedidoForm : BaseForm
         {
             var representante = _contextoAcesso?.EmOperacao.Usuario ?? _pedido.UsuarioOperacao;
             linhas.Add("FRETE: REPRESENTANTE " + $"{representante} CIENTE DA COBRANÇA " +
-                       $"DE FRETE POR PEDIDO INFERIOR A {1700m:C2} " + $"EM {DateTime.Now:dd/MM/yyyy HH:mm}.");
+                       $"DE FRETE POR PEDIDO INFERIOR A {ValorMinimoFrete:C2} " + $"EM {DateTime.Now:dd/MM/yyyy HH:mm}.");
         }
 
         if (!representanteEspecial039 && _pedido.TipoVendaCodigo == "02" &&

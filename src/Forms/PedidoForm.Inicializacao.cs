@@ -52,7 +52,7 @@ public partial class PedidoForm : BaseForm
         _txtComprador.Location = new Point(
             tlpCliente.Left + offsetRotulo,
             tlpCliente.Bottom + deslocamento);
-        _txtComprador.MaxLength = 30;
+        _txtComprador.MaxLength = CompradorPedidoValidacao.Limite;
         // Stretches to the customer table's right edge, with a minimum of 100 pixels on narrow
         // layouts.
         _txtComprador.Width = Math.Max(100, tlpCliente.Right - _txtComprador.Left);

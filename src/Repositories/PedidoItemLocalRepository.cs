@@ -751,8 +751,7 @@ public sealed class PedidoItemLocalRepository
         decimal desconto = Arredondar(
             bruto * (variacao.Outlet ? 0 : variacao.DescontoPercentual) / 100m);
         // IPI is charged on the gross amount before the discount.
-        const decimal ipiPercentual = 7.8m;
-        decimal ipi = Arredondar(bruto * ipiPercentual / 100m);
+        decimal ipi = Arredondar(bruto * Services.PedidoCalculoService.PercentualIpiPadrao / 100m);
 
         return new ItemObsoletoRemovido(
             variacao.PedidoItemIdLocal,

@@ -168,7 +168,7 @@ public static class PedidoPdfService
         // Bottom of the last table, mirroring the draw path: 20 for the table header, 21 per row
         // and the 8-point gap that DesenharFechamento gets as its start offset. Example:
         // topoDemais 62 with 30 rows gives 62 + 20 + 630 + 8 = 720.
-        double inicioFechamento = topoUltima + 20 + resultado[^1].Count * 21 + 8;
+        double inicioFechamento = topoUltima + AlturaCabecalhoTabela + resultado[^1].Count * AlturaLinha + 8;
         // 808 is the same usable bottom as in Capacidade, 10 points above the footer line at
         // RodapePagina. An empty page appended here gets only the header, the closing block and
         // the footer, because CriarDocumento skips the table for empty pages.
