@@ -220,7 +220,7 @@ public sealed partial class AvisoEdicaoForm : BaseForm
 
     private static Button CriarBotao(string texto, Color fundo, Color corTexto)
     {
-        Button botao = new()
+        return new Button
         {
             Text = texto,
             Size = new Size(130, 42),
@@ -230,7 +230,6 @@ public sealed partial class AvisoEdicaoForm : BaseForm
             Font = new Font("Segoe UI", 9F, FontStyle.Bold),
             Margin = new Padding(10, 8, 0, 0)
         };
-        return botao;
     }
 
     private sealed record DestinoAviso(string? Codigo, string Descricao);

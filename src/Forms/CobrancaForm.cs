@@ -355,8 +355,7 @@ public sealed class CobrancaForm : BaseForm
             return;
         }
 
-        var coluna = _grid.Columns[e.ColumnIndex].DataPropertyName;
-        if (coluna is nameof(ParcelaReceber.Vencimento) or nameof(ParcelaReceber.ValorEmAberto))
+        if (_grid.Columns[e.ColumnIndex].DataPropertyName is nameof(ParcelaReceber.Vencimento) or nameof(ParcelaReceber.ValorEmAberto))
         {
             e.CellStyle.ForeColor = Color.FromArgb(198, 40, 40);
             // A new Font is created for every overdue cell each time it is formatted. Keep this in

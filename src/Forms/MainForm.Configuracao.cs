@@ -109,8 +109,7 @@ public partial class MainForm
                 // The profile is checked again when the item is clicked, not just when the menu is
                 // built, in case the session changes while the menu exists.
                 if (_contextoAcesso?.Autenticado.PerfilAdministrador != true) return;
-                var caminho = Path.Combine(CaminhosApp.PastaDados, "Oportunidades");
-                var catalogo = new CatalogoOportunidadesService(caminho);
+                var catalogo = new CatalogoOportunidadesService(Path.Combine(CaminhosApp.PastaDados, "Oportunidades"));
                 using var tela = new OportunidadesForm(catalogo, true, (_, _) => Task.CompletedTask, _contextoAcesso.Autenticado);
                 tela.ShowDialog(this);
             });

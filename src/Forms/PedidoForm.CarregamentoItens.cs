@@ -47,8 +47,7 @@ public partial class PedidoForm : BaseForm
 
         // The loaded items are kept in _itens so other members see the same list the grid was
         // built from.
-        var itens = await _pedidoItemRepository.ListarAsync(_pedido.IdLocal);
-        _itens = itens;
+        _itens = await _pedidoItemRepository.ListarAsync(_pedido.IdLocal);
 
         var linhas = new List<PedidoLinhaGrid>();
         var numeroSequencial = 1;

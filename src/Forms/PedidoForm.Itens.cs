@@ -370,9 +370,8 @@ public partial class PedidoForm : BaseForm
 
         // A missing order throws, so callers show their error message instead of working with a
         // stale _pedido.
-        Pedido atualizado = await _pedidoRepository.ObterPorIdAsync(_pedido.IdLocal)
+        _pedido = await _pedidoRepository.ObterPorIdAsync(_pedido.IdLocal)
             ?? throw new InvalidOperationException("O pedido não foi encontrado.");
-        _pedido = atualizado;
 
         await CarregarItensAsync(selecionarItemId, referencia);
     }

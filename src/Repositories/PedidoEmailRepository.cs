@@ -386,8 +386,7 @@ public sealed class PedidoEmailRepository
         Adicionar(command, "@corpo", conteudo.CorpoHtml);
         Adicionar(command, "@modoTeste", conteudo.ModoTeste);
 
-        object? resultado = await command.ExecuteScalarAsync(cancellationToken);
-        return Convert.ToInt64(resultado);
+        return Convert.ToInt64(await command.ExecuteScalarAsync(cancellationToken));
     }
 
     private static async Task InserirAnexoAsync(

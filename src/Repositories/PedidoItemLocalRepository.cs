@@ -997,8 +997,7 @@ public sealed class PedidoItemLocalRepository
         // ValidarItem.
         command.Parameters.AddWithValue("$colecao", colecao.Trim());
 
-        object? resultado = await command.ExecuteScalarAsync(cancellationToken);
-        return Convert.ToInt64(resultado) == 1;
+        return Convert.ToInt64(await command.ExecuteScalarAsync(cancellationToken)) == 1;
     }
 
     private static async Task AtualizarDatasItensAsync(

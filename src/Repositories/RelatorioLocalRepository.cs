@@ -25,7 +25,7 @@ public sealed class RelatorioLocalRepository
             {
                 // Any bank other than the boleto one is shown as CARTEIRA. Both open-status
                 // variants are merged into EM ABERTO, and missing amounts become zero.
-                dc.Rows.Add(p.Cliente, p.Razao, p.Cidade ?? "", p.Estado ?? "", p.Repres, p.Banco == "BOLETO - BRADESCO" ? "BOLETO" : "CARTEIRA", p.Documento, p.Parcela, (object)p.Vencimento, p.Situacao is "BOLETO IMPRESS / CARTEIRA" or "CARTEIRA EM ABERTO" ? "EM ABERTO" : p.Situacao, p.ValorParcela ?? 0, p.ValorPago ?? 0, p.ValorEmAberto);
+                dc.Rows.Add(p.Cliente, p.Razao, p.Cidade ?? "", p.Estado ?? "", p.Repres, p.Banco == "BOLETO - BRADESCO" ? "BOLETO" : "CARTEIRA", p.Documento, p.Parcela, p.Vencimento, p.Situacao is "BOLETO IMPRESS / CARTEIRA" or "CARTEIRA EM ABERTO" ? "EM ABERTO" : p.Situacao, p.ValorParcela ?? 0, p.ValorPago ?? 0, p.ValorEmAberto);
             }
             return dc;
         }

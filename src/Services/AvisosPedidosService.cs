@@ -60,7 +60,7 @@ public sealed class AvisosPedidosService
             var novos = consulta.Pedidos.Where(p => !conhecidos.Contains(p.Numero)).DistinctBy(p => p.Numero).ToArray();
             var pendentes = (_estado.DatasAtualizadas ? [] : _estado.Pedidos.Where(p => p.DataPedido is null).Select(p => new PdfPedidoRecebido(p.Numero, p.Recebido)));
             var a_atualizar = novos.Concat(pendentes).DistinctBy(p => p.Numero).ToArray();
-            var detalhes = a_atualizar.Length == 0 ? (IReadOnlyList<AvisoPedidoRecebido>)Array.Empty<AvisoPedidoRecebido>() : await _identificar(a_atualizar, ct);
+            var detalhes = a_atualizar.Length == 0 ? Array.Empty<AvisoPedidoRecebido>() : await _identificar(a_atualizar, ct);
             // Every new number must come back identified; otherwise the cursor does not advance,
             // so those orders are fetched again.
             if (novos.Any(n => !detalhes.Any(d => d.Numero == n.Numero))) throw new InvalidDataException("Identificação incompleta. A consulta será repetida.");

@@ -61,8 +61,7 @@ public sealed class PedidoArquivoNuvemService
                 form.Add(new StringContent(hash), "sha256");
                 var pdf = new ByteArrayContent(dados);
                 pdf.Headers.ContentType = new MediaTypeHeaderValue("application/pdf");
-                var nome = Path.GetFileName(arquivo);
-                form.Add(pdf, "pdf", nome);
+                form.Add(pdf, "pdf", Path.GetFileName(arquivo));
                 using var resposta = await Http.PostAsync(Endpoint, form, ct);
                 using var json = await ValidarRespostaAsync(resposta, ct);
                 if (!json.RootElement.TryGetProperty("sha256", out var confirmado)

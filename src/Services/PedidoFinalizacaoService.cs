@@ -326,8 +326,7 @@ public sealed class PedidoFinalizacaoService
         command.Parameters.AddWithValue("$sequenciaLocal", identidade.SequenciaLocal);
         command.Parameters.AddWithValue("$numeroLocal", identidade.NumeroLocal);
 
-        var scalar = await command.ExecuteScalarAsync(cancellationToken);
-        return Convert.ToInt64(scalar);
+        return Convert.ToInt64(await command.ExecuteScalarAsync(cancellationToken));
     }
 
     private async Task GravarBlocoAsync(
@@ -422,8 +421,7 @@ public sealed class PedidoFinalizacaoService
         command.Parameters.AddWithValue("$colecao", item.Colecao);
         command.Parameters.AddWithValue("$agora", FormatarData(agora));
 
-        var scalar = await command.ExecuteScalarAsync(cancellationToken);
-        return Convert.ToInt64(scalar);
+        return Convert.ToInt64(await command.ExecuteScalarAsync(cancellationToken));
     }
 
     private static async Task InserirVariacaoAsync(

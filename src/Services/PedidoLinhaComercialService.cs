@@ -11,7 +11,7 @@ public sealed class PedidoLinhaComercialService
         // Variations merge into one line only when they share the trimmed reference, CodTer,
         // normal price, collection, brand, promotion and outlet flags. A null brand is keyed as an
         // empty string.
-        var linhas = item.Variacoes
+        return item.Variacoes
             .GroupBy(
                 variacao => new ChaveLinha(
                     variacao.ReferenciaNormal.Trim(),
@@ -26,8 +26,6 @@ public sealed class PedidoLinhaComercialService
             .ThenBy(linha => linha.CodTer)
             .ThenBy(linha => linha.PrecoBaseNormal)
             .ToList();
-
-        return linhas;
     }
 
     private static PedidoLinhaComercial MontarLinha(
