@@ -1,4 +1,4 @@
-// Stand-in for Microsoft.Data.SqlClient and SQL Server (see plan.md, "Stand-ins"): the same type names, with only the
+// Stand-in for Microsoft.Data.SqlClient and SQL Server (see README.md, "Stand-ins"): the same type names, with only the
 // members the program calls, handing the work to Microsoft.Data.Sqlite on the SQLite file <database>.db in the folder
 // named by OFF_SQLSERVER_DIR (default: "sqlserver" under the working directory). T-SQL is run by Lote (TSql.cs).
 using System.Data;

@@ -1,4 +1,4 @@
-// Stand-in for SQL Server (see plan.md, "Stand-ins"): runs a T-SQL batch on the SQLite file. The batch is split
+// Stand-in for SQL Server (see README.md, "Stand-ins"): runs a T-SQL batch on the SQLite file. The batch is split
 // into statements; DECLARE, SET, SELECT @v =, IF [ELSE], BEGIN..END, RAISERROR and RETURN are run here, with the
 // variables bound as parameters; every other statement goes to SQLite after the rewrite rules in Reescrever.
 using System.Globalization;

@@ -1,5 +1,5 @@
--- Stand-in for the SQL Server web database: the schema a new SQLite file gets (see plan.md, "Stand-ins").
--- Only the tables, views (as tables) and columns that the program reads and writes (webdb.md section 3),
+-- Stand-in for the SQL Server web database: the schema a new SQLite file gets (see README.md, "Stand-ins").
+-- Only the tables, views (as tables) and columns that the program reads and writes,
 -- plus the user and auxiliary-list tables for the web repositories that load them. No rows.
 -- Declared types keep SQL Server's names: VARCHAR/NVARCHAR/CHAR have TEXT affinity (codes keep leading
 -- zeros) and COLLATE NOCASE (SQL Server compares case-insensitively); DATETIME/DATE, BIT and DECIMAL
